@@ -1,6 +1,3 @@
-using Aspose.Slides;
-using Aspose.Slides.Export;
-using Aspose.Words;
 using DAL;
 using DDEngine;
 using EPocalipse.IFilter;
@@ -864,7 +861,7 @@ namespace DistributionServer
                                 {
                                     Monitor.Enter(my = gv.Locker_FailedFilesCount, ref bix);
                                     strMessage5 = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                    if (Enumerable.Count(strMessage5) > 2)
+                                    if (strMessage5.Split(new char[] { '\\' }).Count() > 2)
                                     {
                                         FileServer = strMessage5.Split(new char[] { '\\' })[2];
                                     }
@@ -915,7 +912,7 @@ namespace DistributionServer
                         {
                             Monitor.Enter(my = gv.Locker_FailedFilesCount, ref bisHidden);
                             strMessage6 = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                            if (Enumerable.Count(strMessage6) > 2)
+                            if (strMessage6.Split(new char[] { '\\' }).Count() > 2)
                             {
                                 FileServer = strMessage6.Split(new char[] { '\\' })[2];
                             }

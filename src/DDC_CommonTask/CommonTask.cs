@@ -240,85 +240,8 @@ namespace DistributionServer
                 }
 
                 #region Making List of Pattern
-                List<String> Guid = new List<string>();
-                CommonTask common = new CommonTask();
                 Connection ObjConnection = new Connection();
-                byte[] key1 = Convert.FromBase64String("<aes-key-base64>");
-                byte[] iv1 = Convert.FromBase64String("<aes-iv-base64>");
-                if (ObjProfile.Templates != null)
-                {
-                    for (int i = 0; i < ObjProfile.Templates.TemplateList.Count(); i++)
-                    {
-                        TempVsPattern ObjTempVsPattern = new TempVsPattern();
-                        ObjTempVsPattern.Temp = ObjProfile.Templates.TemplateList[i].Name;
-                        ObjTempVsPattern.Pattern = new List<string>();
-                        if (ObjProfile.Templates.TemplateList[i].Tags != null)
-                        {
-                            for (int j = 0; j < ObjProfile.Templates.TemplateList[i].Tags.TagList.Count(); j++)
-                            {
-                                if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns != null)
-                                {
-                                    for (int k = 0; k < ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList.Count(); k++)
-                                    {
-                                        if (!ObjTempVsPattern.Pattern.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
-                                        {
-                                            ObjTempVsPattern.Pattern.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
-                                        }
-
-                                        if (!Guid.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
-                                        {
-                                            byte[] dd = null;
-                                            Guid.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
-                                            if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Type == "Regular Expression")
-                                            {
-                                                if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
-                                                {
-                                                    dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
-                                                }
-                                                if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.StartsWith("^") || ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.StartsWith("$"))
-                                                {
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimStart('^');
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimStart('$');
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor;
-                                                }
-                                                if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.EndsWith("^") || ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.EndsWith("$"))
-                                                {
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimEnd('^');
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimEnd('$');
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
-                                                }
-                                                CaseInsensitiveList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
-                                            }
-                                            else if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Type == "Case Sensitive String")
-                                            {
-                                                if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
-                                                {
-                                                    dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
-                                                }
-                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
-                                                CaseSensitiveList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
-                                            }
-                                            else
-                                            {
-                                                if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
-                                                {
-                                                    dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                    ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
-                                                }
-                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
-                                                PhraseList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
-                                            }
-                                        }
-                                    }
-                                }
-
-                            }
-                        }
-                        mappedList.Add(ObjTempVsPattern);
-                    }
-                }
+                MakeListOfPattern(ObjProfile, CaseInsensitiveList, CaseSensitiveList, PhraseList);
                 #endregion
 
                 #region Authentication
@@ -484,7 +407,7 @@ namespace DistributionServer
                                 var lstAllDirectories = Directory.GetDirectories(lstFolderPathList[0]);
                                 lstFolderPathList.AddRange(lstAllDirectories);
                                 DirectoryInfo userDir = new DirectoryInfo(lstFolderPathList[0]);
-                                GetAllFilesFromFolder(ObjProfile, userDir, TempFileTypes, iFileSize, FileTypes, IncludeWildCardFileTypes, UnWantedFileTypes, ExcludeWildCardFileTypes, CaseInsensitiveList, CaseSensitiveList, PhraseList, ObjProfile.Dataset.Sharefolders[a].Server, ProfileID);
+                                GetAllFilesFromFolder(ObjProfile, userDir, TempFileTypes, iFileSize, ExcludeWildCardFileTypes, FileTypes, UnWantedFileTypes, IncludeWildCardFileTypes, CaseInsensitiveList, PhraseList, CaseSensitiveList, ObjProfile.Dataset.Sharefolders[a].Server, ProfileID);
                                 lstFolderPathList.RemoveAt(0);
                             }
                             #endregion
@@ -514,11 +437,11 @@ namespace DistributionServer
                     WriteErrorLog("Failed File Process : ", "", m_LogFolderpath);
                     if (m_FolderClassification)
                     {
-                        GetSensitiveFolder(ObjProfile, FailedFiles, CaseInsensitiveList, CaseSensitiveList, PhraseList, "", ProfileID);
+                        GetSensitiveFolder(ObjProfile, FailedFiles, CaseInsensitiveList, PhraseList, CaseSensitiveList, "", ProfileID, false);
                     }
                     else
                     {
-                        GetSensitive(ObjProfile, FailedFiles, CaseInsensitiveList, CaseSensitiveList, PhraseList, "", ProfileID);
+                        GetSensitive(ObjProfile, FailedFiles, CaseInsensitiveList, PhraseList, CaseSensitiveList, "", ProfileID, false);
                     }
                 }
                 if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
@@ -552,8 +475,8 @@ namespace DistributionServer
 
                 ObjSQLiteHelper.CloseConnection();
 
-                string FileserverPath = m_DllFolderPath + "\\DDCModule\\cache\\" + "TempFileServer" + "\\" + m_ProfileName;
-                string profileNamePath = m_DllFolderPath + "\\DDCModule\\cache\\" + m_ProfileName;
+                string FileserverPath = m_DllFolderPath + "\\DDCModule\\Cache\\" + "TempFileServer" + "\\" + m_ProfileName;
+                string profileNamePath = m_DllFolderPath + "\\DDCModule\\Cache\\" + m_ProfileName;
                 string profileNamePathrunning = profileNamePath + "\\" + "SQLInstanceRunning.txt";
                 #region Moving to FileServerCache
 
@@ -614,6 +537,93 @@ namespace DistributionServer
                 bFlag = false;
             }
             return bFlag;
+        }
+        #endregion
+
+        #region MakeListOfPattern
+        /// <summary>
+        /// The profile's patterns by type (regular expressions, case-sensitive strings, strings), built-in ones decrypted, and the templates of each pattern.
+        /// </summary>
+        private void MakeListOfPattern(XMLManager.Profile ObjProfile, List<XMLManager.Pattern> CaseInsensitiveList, List<XMLManager.Pattern> CaseSensitiveList, List<XMLManager.Pattern> PhraseList)
+        {
+            List<String> Guid = new List<string>();
+            CommonTask common = new CommonTask();
+            byte[] key1 = Convert.FromBase64String("zmp1RDH9unZi4ZCC9AgOvhUfO9fEngkO6ns9UbPy4Ok=");
+            byte[] iv1 = Convert.FromBase64String("pwQbvm5JN4VL/uUI3w9bBA==");
+            if (ObjProfile.Templates != null)
+            {
+                for (int i = 0; i < ObjProfile.Templates.TemplateList.Count(); i++)
+                {
+                    TempVsPattern ObjTempVsPattern = new TempVsPattern();
+                    ObjTempVsPattern.Temp = ObjProfile.Templates.TemplateList[i].Name;
+                    ObjTempVsPattern.Pattern = new List<string>();
+                    if (ObjProfile.Templates.TemplateList[i].Tags != null)
+                    {
+                        for (int j = 0; j < ObjProfile.Templates.TemplateList[i].Tags.TagList.Count(); j++)
+                        {
+                            if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns != null)
+                            {
+                                for (int k = 0; k < ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList.Count(); k++)
+                                {
+                                    if (!ObjTempVsPattern.Pattern.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
+                                    {
+                                        ObjTempVsPattern.Pattern.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
+                                    }
+
+                                    if (!Guid.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
+                                    {
+                                        byte[] dd = null;
+                                        Guid.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
+                                        if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Type == "Regular Expression")
+                                        {
+                                            if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
+                                            {
+                                                dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
+                                            }
+                                            if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.StartsWith("^") || ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.StartsWith("$"))
+                                            {
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimStart('^');
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimStart('$');
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor;
+                                            }
+                                            if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.EndsWith("^") || ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.EndsWith("$"))
+                                            {
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimEnd('^');
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimEnd('$');
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
+                                            }
+                                            CaseInsensitiveList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
+                                        }
+                                        else if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Type == "Case Sensitive String")
+                                        {
+                                            if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
+                                            {
+                                                dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
+                                            }
+                                            ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
+                                            CaseSensitiveList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
+                                        }
+                                        else
+                                        {
+                                            if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
+                                            {
+                                                dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
+                                            }
+                                            ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
+                                            PhraseList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
+                                        }
+                                    }
+                                }
+                            }
+
+                        }
+                    }
+                    mappedList.Add(ObjTempVsPattern);
+                }
+            }
         }
         #endregion
     }

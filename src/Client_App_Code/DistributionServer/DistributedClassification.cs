@@ -150,21 +150,14 @@ namespace DistributionServer
 
             try
             {
+                FileScanWorker ObjWorker = new FileScanWorker { gv = this, FileServer = FileServer, ObjProfile = ObjProfile, ProfileID = ProfileID, bIsFirst = bIsFirst, ObjSshClient = ObjSshClient,
+                    IRegexProfileCollection = IRegexProfileCollection, IStringProfileCollection = IStringProfileCollection, ICaseStringProfileCollection = ICaseStringProfileCollection,
+                    iLocalFileCount = iLocalFileCount, strInterimFileContent = strInterimFileContent };
                 Parallel.ForEach(Files, new ParallelOptions { MaxDegreeOfParallelism = THREADCOUNT }, (objFileInfo, state) =>
                 {
-                    // Attribute Code
-                    // Check File is Modified or Not and Send Bit To SysazoDDC.exe for Insert Remove Attribute
-                    bool bNeedToModify = checkNewOrModified(ObjProfile, objFileInfo, ProfileCheckSum, bIsFirst, FileServer, ProfileID);
-                    
-                    // Read Content
-                    string Content = "<REF>" + objFileInfo.FullName + "</REF>" + SqlHelper.ScanFile(objFileInfo.Length, objFileInfo.FullName, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, bIsFirst, ObjProfile, FileServer, m_ComponentType, ProfileID);
-
-                    lock (Locker_ScannedFilesCount)
-                    {
-                        strInterimFileContent += Content;
-                        iLocalFileCount += 1;
-                    }
+                    ObjWorker.ClassifyFile(objFileInfo, state);
                 });
+                strInterimFileContent = ObjWorker.strInterimFileContent;
 
                 if (!string.IsNullOrEmpty(strInterimFileContent))
                 {
@@ -206,7 +199,7 @@ namespace DistributionServer
                 {
                     // Attribute Code
                     // Check File is Modified or Not and Send Bit To SysazoDDC.exe for Insert Remove Attribute
-                    bool bNeedToModify = checkNewOrModified(ObjProfile, objFileInfo, ProfileCheckSum, bIsFirst, FileServer, ProfileID);
+                    bool bNeedToModify = checkNewOrModified(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum, bIsFirst, FileServer, ProfileID);
 
                     // Read Content
                     string Content = "<REF>" + objFileInfo.FullName + "</REF>" + SqlHelper.ScanFolder(objFileInfo.CreationTime, objFileInfo.Name, objFileInfo.FullName, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, bIsFirst, ObjProfile, FileServer);

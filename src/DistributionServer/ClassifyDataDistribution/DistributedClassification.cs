@@ -6,7 +6,6 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using DAL;
-using DDEngine.CommonObjects;
 using XMLManager;
 
 namespace DistributionServer

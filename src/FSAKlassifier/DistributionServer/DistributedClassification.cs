@@ -13,10 +13,8 @@ using System.Net;
 using System.Reflection;
 using System.Security.Principal;
 using System.Text;
-using DDEFilter;
 using System.Net.NetworkInformation;
 using System.Data.SQLite;
-using Aspose.Cells.Charts;
 using XMLManager;
 using DDEngine;
 using System.Text.RegularExpressions;
@@ -169,7 +167,7 @@ namespace DistributionServer
         }
 
         private void InsertRowInDataTable(string ClassifierType, string AgentServer, string FilePath, string ErrorMessage, DateTime ErrorTime,
-          string Criticality, string FileServer, int ProfileId, int Reserve0, int Reserve1, string Reserve2, string Reserve3)
+          string Criticality, string FileServer, int ProfileId, int Reserve0 = 0, int Reserve1 = 0, string Reserve2 = "", string Reserve3 = "")
         {
             try
             {
@@ -357,7 +355,7 @@ namespace DistributionServer
                     {
                         if (objbulk != null)
                         {
-                            objbulk.Dispose();
+                            ((IDisposable)objbulk).Dispose();
                         }
                     }
 
@@ -696,6 +694,7 @@ namespace DistributionServer
                     conString = conString.Replace("Integrated Security=True", "Integrated Security=SSPI");
                 }
 
+                SqlHelper.ConnectionString = conString;
                 m_SqlConnection = new SqlConnection(conString);
                 m_SqlConnection.Open();
 

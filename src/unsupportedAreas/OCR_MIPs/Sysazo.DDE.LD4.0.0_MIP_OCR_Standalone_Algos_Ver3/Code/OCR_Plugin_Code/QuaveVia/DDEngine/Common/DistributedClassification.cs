@@ -20,14 +20,6 @@ namespace DistributionServer
 {
     public partial class DistributedClassification : IDisposable
     {
-        #region IDisposable Support
-        public void Dispose()
-        {
-
-
-        }
-
-        #endregion IDisposable Support
         public void GetSensitiveFolderInfo(XMLManager.Profile ObjProfile, string strFileServer, int iProfileID, bool bIsFirst = true)
         {
             this.FirstScanCompleted = true;
@@ -133,7 +125,7 @@ namespace DistributionServer
                                     string logicalPathPrefix1 = "";
                                     string existingPathPrefix1 = "";
 
-                                    if (FileServer == "" && fileLogicalPath1.Count() > 2)
+                                    if (FileServer == "" && fileLogicalPath1.Split('\\').Count() > 2)
                                         FileServer = fileLogicalPath1.Split('\\')[2];
 
 
@@ -283,7 +275,7 @@ namespace DistributionServer
                                                     FileServer = m_FileServer;
                                                 FileServer = m_FileServer;
                                                 string fileLogicalPath = objFileInfo.FullName.Replace(@"\\?\UNC\", @"\\");
-                                                if (fileLogicalPath.Count() > 2)
+                                                if (fileLogicalPath.Split('\\').Count() > 2)
                                                     FileServer = fileLogicalPath.Split('\\')[2];
                                                 if (m_Extension == ".rdc")
                                                 {
@@ -455,7 +447,7 @@ namespace DistributionServer
                                 string logicalPathPrefix = "";
                                 string existingPathPrefix = "";
 
-                                if (FileServer == "" && FileLogicalPath.Count() > 2)
+                                if (FileServer == "" && FileLogicalPath.Split('\\').Count() > 2)
                                     FileServer = FileLogicalPath.Split('\\')[2];
 
 
