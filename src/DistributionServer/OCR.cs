@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 
@@ -134,6 +135,7 @@ namespace DistributionServer
                 ObjStartInfo.UseShellExecute = false;
                 ObjStartInfo.RedirectStandardOutput = true;
                 ObjStartInfo.RedirectStandardError = true;
+                ObjStartInfo.StandardOutputEncoding = Encoding.UTF8;
                 using (Process ObjProcess = Process.Start(ObjStartInfo))
                 {
                     strText = ObjProcess.StandardOutput.ReadToEnd();
