@@ -128,34 +128,35 @@ int NetShareEnum(const wchar *server, int level, void **buffer, int maxlen, int 
     free(name);
     DIR *dir = opendir(root);
     if (!dir) return ERROR_BAD_NETPATH;
+    /* One pass over the folder: names taken, then sized, so a share made meanwhile can't overrun the buffer. */
+    char **names = NULL;
     int count = 0;
     size_t chars = 0;
     struct dirent *entry;
     while ((entry = readdir(dir))) {
         if (entry->d_name[0] == '.' && (!entry->d_name[1] || (entry->d_name[1] == '.' && !entry->d_name[2]))) continue;
         if (entry->d_type != DT_DIR) continue;
-        count++;
+        names = realloc(names, (count + 1) * sizeof(char *));
+        names[count++] = strdup(entry->d_name);
         chars += 2 * strlen(entry->d_name) + strlen(root) + 5;
     }
+    closedir(dir);
     SHARE_INFO_2 *shares = calloc(1, count * sizeof(SHARE_INFO_2) + chars * sizeof(wchar));
     wchar *text = (wchar *)(shares + count);
-    rewinddir(dir);
-    int i = 0;
-    while ((entry = readdir(dir)) && i < count) {
-        if (entry->d_name[0] == '.' && (!entry->d_name[1] || (entry->d_name[1] == '.' && !entry->d_name[2]))) continue;
-        if (entry->d_type != DT_DIR) continue;
+    int i;
+    for (i = 0; i < count; i++) {
         char path[8192];
-        snprintf(path, sizeof path, "%s/%s", root, entry->d_name);
+        snprintf(path, sizeof path, "%s/%s", root, names[i]);
         shares[i].NetName = text;
-        text = put_wide(text, entry->d_name);
+        text = put_wide(text, names[i]);
         shares[i].Remark = text;
         text = put_wide(text, "");
         shares[i].Path = text;
         text = put_wide(text, path);
         shares[i].MaxUsers = -1;
-        i++;
+        free(names[i]);
     }
-    closedir(dir);
+    free(names);
     *buffer = shares;
     *read = *total = i;
     return 0;
