@@ -26,6 +26,7 @@ namespace DistributionServer
         object Locker_Tags = new object();
         object Locker_ReadToEnd = new object();
         object Locker_OCR = new object();
+        static readonly object Locker_GC = new object();
         #endregion
 
         #region "Varibales.."
@@ -92,7 +93,7 @@ namespace DistributionServer
         /// </summary>
         public List<UnixShareInfo> m_UnixShareInfo = new List<UnixShareInfo>();
 
-        List<TempVsPattern> mappedList = new List<TempVsPattern>();
+        internal List<TempVsPattern> mappedList = new List<TempVsPattern>();
 
         private bool CreateDestinationDB()
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using XMLManager;
 
@@ -50,6 +51,10 @@ namespace DistributionServer
             try
             {
                 DistributedClassification ObjClassifier = new DistributedClassification();
+                foreach (Template ObjTemplate in ObjProfile.Templates.TemplateList)
+                {
+                    ObjClassifier.mappedList.Add(new TempVsPattern { Temp = ObjTemplate.Name, Pattern = ObjTemplate.Tags.TagList.SelectMany(t => t.Patterns.PatternList).Select(p => p.Name).ToList() });
+                }
                 int[] iMatchCount = new int[IRegexProfileCollection.Count + IStringProfileCollection.Count + ICaseStringProfileCollection.Count];
                 ErrorDetail ObjErrorDetail = new ErrorDetail();
                 List<string> TempList = new List<string>();

@@ -603,8 +603,11 @@ namespace DistributionServer
             {
                 Dispose(true);
                 GC.SuppressFinalize(this);
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
+                lock (Locker_GC)
+                {
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                }
             }
             catch
             {
