@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using DistributionServer;
 using XMLManager;
 using Xunit;
@@ -41,6 +42,20 @@ namespace SysazoDDC.Tests
             new DistributedClassification().GetSensitiveFolderInfo(NewProfile(strOne), "127.0.0.1", 7);
             Assert.Equal("", TestProfile.Stream(strOne + "/a.txt", "lp_ddc"));
             Assert.Equal("", TestProfile.Stream(strOne + "/a.txt", "pi"));
+        }
+
+        [Fact]
+        public void TextResultModeTagsFilesAndWritesTextRecords()
+        {
+            string strFolder = TestProfile.NewShare("foldertext", "a.txt", "SSN 123-45-6789", "plain.txt", "nothing");
+
+            new DistributedClassification { m_Extension = ".txt" }.GetSensitiveFolderInfo(NewProfile(strFolder), "127.0.0.1", 7);
+
+            Assert.Equal("7", TestProfile.Stream(strFolder + "/a.txt", "pi"));
+            Assert.Equal("", TestProfile.Stream(strFolder + "/plain.txt", "pi"));
+            string strRecords = string.Concat(Directory.GetFiles(TestProfile.ProgramFolder + "/DDCModule/Cache/FolderScan", "*.txt").Select(File.ReadAllText));
+            Assert.Contains("<ps><fs_fp>" + strFolder + "/a.txt</fs_fp>", strRecords);
+            Assert.DoesNotContain("plain.txt", strRecords);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Renci.SshNet;
 
 namespace DistributionServer
@@ -10,7 +11,7 @@ namespace DistributionServer
     {
         public SshClient LinuxSSHConnection(string IP, string UserWithDomainName, string Password)
         {
-            SshClient ObjSshClient = new SshClient(IP, 22, UserWithDomainName.Split('\\')[UserWithDomainName.Split('\\').Length - 1], Password);
+            SshClient ObjSshClient = new SshClient(IP, 22, UserWithDomainName.Split('\\').Last(), Password);
             ObjSshClient.Connect();
             return ObjSshClient;
         }
