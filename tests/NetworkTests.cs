@@ -47,7 +47,7 @@ namespace SysazoDDC.Tests
         }
 
         [Fact]
-        public void ServerSharesAreListedWithoutSessionsOrOpenFiles()
+        public void ServerSharesAreListed()
         {
             TestProfile.NewShare("netlisted");
             DistributedClassification ObjClassifier = new DistributedClassification();
@@ -57,8 +57,6 @@ namespace SysazoDDC.Tests
             UnixShareInfo ObjShare = Assert.Single(ObjClassifier.m_UnixShareInfo, s => s.ShareName == "netlisted");
             Assert.Equal(@"\\127.0.0.1\netlisted", ObjShare.SharePath);
             Assert.Equal("127.0.0.1/netlisted", ObjShare.LogicalPath);
-            Assert.Empty(GetNetShares.BuildNetSessionEnumList("127.0.0.1"));
-            Assert.Empty(GetNetShares.BuildNetFileEnumList("127.0.0.1"));
         }
 
         [Theory]

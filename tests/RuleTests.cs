@@ -47,14 +47,17 @@ namespace SysazoDDC.Tests
             Assert.Equal(new[] { iExpected, iExpected, iExpected }, iMatchCount);
         }
 
+        // The checksum decides the count, alone and with the supporting evidence beside the match.
         [Theory]
-        [InlineData("Aadhaar 2345 6789 0124", "Heigh")]
-        [InlineData("Aadhaar 2345 6789 0125", "Low")]
-        public void ChecksumWithSupportingEvidenceRaisesConfidence(string Content, string Confidence)
+        [InlineData("Aadhaar 2345 6789 0124", "Heigh", 1)]
+        [InlineData("Aadhaar 2345 6789 0125", "Low", 0)]
+        public void ChecksumDecidesCountAndWithSupportingEvidenceRaisesConfidence(string Content, string Confidence, int iExpected)
         {
             Pattern ObjPattern = Aadhaar("Verhoeff", null, "Aadhaar", null);
+            Pattern ObjChecksumOnly = new Pattern { Name = "Adhar Card", RiskLevel = "1", SearchFor = ObjPattern.SearchFor, Checksum = "Verhoeff" };
 
-            Classify(Content, new List<Pattern> { ObjPattern }, new List<Pattern>(), new List<Pattern>());
+            Assert.Equal(new[] { iExpected }, Classify(Content, new List<Pattern> { ObjPattern }, new List<Pattern>(), new List<Pattern>()));
+            Assert.Equal(new[] { iExpected }, Classify(Content, new List<Pattern> { ObjChecksumOnly }, new List<Pattern>(), new List<Pattern>()));
 
             Assert.Equal(Confidence, ObjPattern.Confidence);
         }

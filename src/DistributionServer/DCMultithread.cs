@@ -111,6 +111,7 @@ namespace DistributionServer
                         int MatchCount = mc[i].Count;
                         int iMatchCountperKeyword = 0;
                         int iMatchCountperKeywordAfterSupportive = 0;
+                        int iMatchCountCheckSum = 0;
                         for (int j = 0; j < mc[i].Count; j++) //for each pattern found
                         {
                             bool bIsExitsSupportEvidence = false;
@@ -176,6 +177,7 @@ namespace DistributionServer
                                 if (bIsExits_CS == true)
                                 {
                                     bIsExitsCS = true;
+                                    iMatchCountCheckSum++;
                                 }
                             }
 
@@ -197,13 +199,13 @@ namespace DistributionServer
                             iResultCountReg[i] = iMatchCountperKeywordAfterSupportive;
                         }
 
-                        if (IRegexProfileCollection[i].supportEvidence != null && IRegexProfileCollection[i].supportEvidence.Enabled == 0)
+                        else if (IRegexProfileCollection[i].supportEvidence != null && IRegexProfileCollection[i].supportEvidence.Enabled == 0)
                         {  // consider only support evidence
                             iResultCountReg[i] = iMatchCountperKeyword;
                         }
-                        if (!string.IsNullOrEmpty(IRegexProfileCollection[i].Checksum))
+                        else if (!string.IsNullOrEmpty(IRegexProfileCollection[i].Checksum))
                         {  // consider only CheckSum
-                            iResultCountReg[i] = iMatchCountperKeyword;
+                            iResultCountReg[i] = iMatchCountCheckSum;
                         }
                     }
 

@@ -286,7 +286,6 @@ namespace DistributionServer
                         {
                             ObjSQLiteHelper.DeleteDataFromSQLite("tblErrorInfo", iRowCount);
 
-                            Start = Start + 1000;
                             InsertDataSQLiteToMainDB(Start, 1000);
                             IsSucess = true;
                         }
