@@ -57,5 +57,17 @@ namespace SysazoDDC.Tests
             Assert.Contains("<ps><fs_fp>" + strFolder + "/a.txt</fs_fp>", strRecords);
             Assert.DoesNotContain("plain.txt", strRecords);
         }
+
+        [Fact]
+        public void DirectoryListingTakesPatternAndDepth()
+        {
+            string strFolder = TestProfile.NewShare("folderlist");
+            Directory.CreateDirectory(strFolder + "/a1/a2");
+            Directory.CreateDirectory(strFolder + "/b1/a3");
+            DistributedClassification ObjClassifier = new DistributedClassification();
+
+            Assert.Equal(new[] { "a1" }, ObjClassifier.EnumerateDirectory(strFolder, "a*", SearchOption.TopDirectoryOnly).Select(Path.GetFileName));
+            Assert.Equal(new[] { "a1", "a2", "a3" }, ObjClassifier.EnumerateDirectory(strFolder, "a*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(s => s));
+        }
     }
 }

@@ -27,7 +27,7 @@ namespace SysazoDDC.Tests
         {
             int[] iMatchCount = new int[IRegex.Count + IString.Count + ICaseString.Count];
             ErrorDetail ObjErrorDetail = new ErrorDetail();
-            new DistributedClassification().ClassifyinChunks(Content, "", IRegex, IString, ICaseString, ref iMatchCount, ref ObjErrorDetail);
+            Assert.True(new DistributedClassification().ClassifyinChunks(Content, "", IRegex, IString, ICaseString, ref iMatchCount, ref ObjErrorDetail));
             Assert.True(ObjErrorDetail.bIsSuccess, ObjErrorDetail.strErrorMessage);
             return iMatchCount;
         }
@@ -47,7 +47,7 @@ namespace SysazoDDC.Tests
             Assert.Equal(new[] { iExpected, iExpected, iExpected }, iMatchCount);
         }
 
-        // The checksum decides the count, alone and with the supporting evidence beside the match.
+        // The checksum decides the count, alone and with the supporting evidence beside the match, for each pattern.
         [Theory]
         [InlineData("Aadhaar 2345 6789 0124", "Heigh", 1)]
         [InlineData("Aadhaar 2345 6789 0125", "Low", 0)]
@@ -56,7 +56,7 @@ namespace SysazoDDC.Tests
             Pattern ObjPattern = Aadhaar("Verhoeff", null, "Aadhaar", null);
             Pattern ObjChecksumOnly = new Pattern { Name = "Adhar Card", RiskLevel = "1", SearchFor = ObjPattern.SearchFor, Checksum = "Verhoeff" };
 
-            Assert.Equal(new[] { iExpected }, Classify(Content, new List<Pattern> { ObjPattern }, new List<Pattern>(), new List<Pattern>()));
+            Assert.Equal(new[] { iExpected, iExpected }, Classify(Content, new List<Pattern> { ObjPattern, Aadhaar("Verhoeff", null, "Aadhaar", null) }, new List<Pattern>(), new List<Pattern>()));
             Assert.Equal(new[] { iExpected }, Classify(Content, new List<Pattern> { ObjChecksumOnly }, new List<Pattern>(), new List<Pattern>()));
 
             Assert.Equal(Confidence, ObjPattern.Confidence);
@@ -109,6 +109,25 @@ namespace SysazoDDC.Tests
 
             Assert.Equal("<ps><p><n>Adhar Card</n><rl>3</rl><c>2</c><cn>Heigh</cn><mv>5</mv><t>PII</t></p></ps>", strTags);
             Assert.Equal("<crm><cps><t>PII</t></cps><rlt>6</rlt><mvt>10</mvt><count>2</count></crm>", strCombined);
+
+            // a value that is not a number fails the file, it is not taken for an insensitive one
+            IRegex[0].MonetaryValue = "ten";
+            Assert.Throws<FormatException>(() => ObjClassifier.PrepareTaggingString(null, IRegex, new List<Pattern>(), new List<Pattern>(), new[] { 2, 0 }, ref ITemplates, ref strCombined, ref IPatternTemplates));
+        }
+
+        [Fact]
+        public void ParsePPTReleasesAPresentationWithAMalformedSlide()
+        {
+            string strFile = Path.Combine(Path.GetTempPath(), "malformed.pptx");
+            File.Delete(strFile);
+            TestProfile.Zip(strFile, "ppt/slides/slide1.xml", "<p:sld");
+            int[] iMatchCount = new int[0];
+            ErrorDetail ObjErrorDetail = new ErrorDetail();
+
+            new DistributedClassification().ParsePPT(strFile, new List<Pattern>(), new List<Pattern>(), new List<Pattern>(), ref iMatchCount, ref ObjErrorDetail);
+
+            Assert.False(ObjErrorDetail.bIsSuccess);
+            new FileStream(strFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using System.IO;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Microsoft.Win32.SafeHandles;
 
 namespace DistributionServer
 {
@@ -22,6 +23,7 @@ namespace DistributionServer
         public bool StartDistributedServer(XMLManager.Profile ObjProfile, int ProfileID = 0)
         {
             bool bFlag = true;
+            Thread tSQLiteToMainDB = null;
 
             try
             {
@@ -73,7 +75,6 @@ namespace DistributionServer
                 List<XMLManager.Pattern> CaseSensitiveList = new List<XMLManager.Pattern>();
                 List<XMLManager.Pattern> PhraseList = new List<XMLManager.Pattern>();
                 ulong iFileSize = 99999999999999;
-                Thread tSQLiteToMainDB = null;
 
                 TempFileTypes.Add(".db");
                 TempFileTypes.Add(".tmp");
@@ -290,6 +291,8 @@ namespace DistributionServer
                 #region Access To File
                 for (int a = 0; a < ObjProfile.Dataset.Sharefolders.Count(); a++)
                 {
+                    IntPtr token = IntPtr.Zero;
+                    WindowsImpersonationContext wic = null;
                     try
                     {
                         if (!m_IsDBCreated)
@@ -319,7 +322,6 @@ namespace DistributionServer
 
                         string[] toBreakUsername = ObjProfile.Dataset.Username.Split('\\');
                         WindowsIdentity appIdentity = WindowsIdentity.GetCurrent();
-                        IntPtr token = IntPtr.Zero;
                         string FinalDomainName = "";
                         if (toBreakUsername.First().Contains("."))
                         {
@@ -332,7 +334,7 @@ namespace DistributionServer
 
                         if (LogonUser(toBreakUsername.Last(), FinalDomainName.TrimEnd('.'), Decrypted_Password, 9, 0, ref token) != 0)
                         {
-                            WindowsImpersonationContext wic = new WindowsIdentity(token).Impersonate();
+                            wic = new WindowsIdentity(token).Impersonate();
                             m_LinuxIP = ObjProfile.Dataset.Sharefolders[a].Server;
                             m_LinuxUserWithDomainName = ObjProfile.Dataset.Username;
                             m_LinuxPassword = Decrypted_Password;
@@ -404,13 +406,32 @@ namespace DistributionServer
                                 {
                                     break;
                                 }
-                                var lstAllDirectories = Directory.GetDirectories(lstFolderPathList[0]);
-                                lstFolderPathList.AddRange(lstAllDirectories);
-                                DirectoryInfo userDir = new DirectoryInfo(lstFolderPathList[0]);
-                                GetAllFilesFromFolder(ObjProfile, userDir, TempFileTypes, iFileSize, ExcludeWildCardFileTypes, FileTypes, UnWantedFileTypes, IncludeWildCardFileTypes, CaseInsensitiveList, PhraseList, CaseSensitiveList, ObjProfile.Dataset.Sharefolders[a].Server, ProfileID);
+                                try
+                                {
+                                    var lstAllDirectories = Directory.GetDirectories(lstFolderPathList[0]);
+                                    lstFolderPathList.AddRange(lstAllDirectories);
+                                    DirectoryInfo userDir = new DirectoryInfo(lstFolderPathList[0]);
+                                    GetAllFilesFromFolder(ObjProfile, userDir, TempFileTypes, iFileSize, ExcludeWildCardFileTypes, FileTypes, UnWantedFileTypes, IncludeWildCardFileTypes, CaseInsensitiveList, PhraseList, CaseSensitiveList, ObjProfile.Dataset.Sharefolders[a].Server, ProfileID);
+                                }
+                                catch (Exception exFolder)
+                                {
+                                    lock (Locker_FailedFilesCount)
+                                    {
+                                        ErrorString = "One or more folders failed to scan.";
+                                        WriteErrorLog(exFolder.Message, "", m_LogFolderpath);
+                                    }
+                                }
                                 lstFolderPathList.RemoveAt(0);
                             }
                             #endregion
+                        }
+                        else
+                        {
+                            lock (Locker_FailedFilesCount)
+                            {
+                                ErrorString = "One or more folders failed to scan.";
+                                WriteErrorLog(ObjProfile.Dataset.Sharefolders[a].Server + @"\" + FinalPath + "  Logon failed, Error Code : " + Marshal.GetLastWin32Error(), "", m_LogFolderpath);
+                            }
                         }
                     }
                     catch (Exception exShFldr)
@@ -420,6 +441,14 @@ namespace DistributionServer
                             ErrorString = "One or more folders failed to scan.";
                             WriteErrorLog(exShFldr.Message, "", m_LogFolderpath);
                         }
+                    }
+                    finally
+                    {
+                        if (wic != null)
+                        {
+                            wic.Undo();
+                        }
+                        new SafeAccessTokenHandle(token).Dispose();
                     }
 
                 }
@@ -535,6 +564,21 @@ namespace DistributionServer
                     ErrorString = "Last scan stopped before completion ";
                 }
                 bFlag = false;
+                try
+                {
+                    if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
+                    {
+                        tSQLiteToMainDB.Abort();
+                    }
+                    ObjSQLiteHelper.CloseConnection();
+                    if (m_SqlConnection != null)
+                    {
+                        m_SqlConnection.Close();
+                    }
+                }
+                catch
+                {
+                }
             }
             return bFlag;
         }

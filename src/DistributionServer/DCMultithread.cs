@@ -108,6 +108,7 @@ namespace DistributionServer
                     bool bIsCaseStringContinue = false;
                     for (int i = 0; i < mc.Count(); i++)
                     {
+                        bIsContinue = false;
                         int MatchCount = mc[i].Count;
                         int iMatchCountperKeyword = 0;
                         int iMatchCountperKeywordAfterSupportive = 0;
@@ -397,6 +398,7 @@ namespace DistributionServer
                     iResultCount.AddRange(iResultCountString);
                     iResultCount.AddRange(iResultCountCaseString);
                     iMatchCount = iMatchCount.Zip(iResultCount.ToArray(), (x, y) => x + y).ToArray();
+                    bReturn = true;
                 }
             }
             catch (Exception ex)
@@ -531,6 +533,7 @@ namespace DistributionServer
             }
             catch (Exception ex)
             {
+                throw;
             }
             return returnstring;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -14,7 +15,7 @@ namespace DocumentProcessor
             int iCount = 0;
             try
             {
-                iCount = Directory.EnumerateFiles(FolderPath, "*", SearchOption.AllDirectories).Count();
+                iCount = EnumerateFiles(new DirectoryInfo(FolderPath), "*").Count();
             }
             catch (Exception)
             {
@@ -30,12 +31,30 @@ namespace DocumentProcessor
             FileInfo[] ObjFiles = new FileInfo[0];
             try
             {
-                ObjFiles = new DirectoryInfo(FolderPath).EnumerateFiles(string.IsNullOrEmpty(SearchPattern) ? "*" : SearchPattern, SearchOption.AllDirectories).Take(Count).ToArray();
+                ObjFiles = EnumerateFiles(new DirectoryInfo(FolderPath), string.IsNullOrEmpty(SearchPattern) ? "*" : SearchPattern).Take(Count).ToArray();
             }
             catch (Exception)
             {
             }
             return ObjFiles;
+        }
+
+        /// <summary>
+        /// The files of the folder and its sub-folders that match SearchPattern; a folder that can't be read is passed over.
+        /// </summary>
+        private static IEnumerable<FileInfo> EnumerateFiles(DirectoryInfo ObjFolder, string SearchPattern)
+        {
+            FileInfo[] ObjFiles = new FileInfo[0];
+            DirectoryInfo[] ObjFolders = new DirectoryInfo[0];
+            try
+            {
+                ObjFiles = ObjFolder.GetFiles(SearchPattern);
+                ObjFolders = ObjFolder.GetDirectories();
+            }
+            catch (Exception)
+            {
+            }
+            return ObjFiles.Concat(ObjFolders.SelectMany(ObjSubFolder => EnumerateFiles(ObjSubFolder, SearchPattern)));
         }
     }
 }

@@ -186,13 +186,13 @@ namespace DistributionServer
 
             SESSION_INFO_502[] sessionInfo = new SESSION_INFO_502[0];
 
-            nStatus = (uint)NetSessionEnum(null, null, null, 502, out bufPtr, MAX_PREFERRED_LENGTH, ref entriesRead, ref totalEntries, ref hResume);
+            nStatus = (uint)NetSessionEnum(server, null, null, 502, out bufPtr, MAX_PREFERRED_LENGTH, ref entriesRead, ref totalEntries, ref hResume);
 
             sessionInfo = new SESSION_INFO_502[entriesRead];
 
             if ((nStatus == (uint)NERR.ERROR_MORE_DATA) || (nStatus == (uint)NERR.NERR_Success))
             {
-                int iStructPtr = bufPtr.ToInt32();
+                long iStructPtr = bufPtr.ToInt64();
                 for (int i = 0; i < entriesRead; i++)
                 {
                     SESSION_INFO_502 entry = (SESSION_INFO_502)Marshal.PtrToStructure(new IntPtr(iStructPtr), typeof(SESSION_INFO_502));
@@ -227,7 +227,7 @@ namespace DistributionServer
             {
                 for (int i = 0; i < entriesread; i++)
                 {
-                    IntPtr currentPtr = new IntPtr(buf_ptr.ToInt32() + (i * Marshal.SizeOf(entry)));
+                    IntPtr currentPtr = new IntPtr(buf_ptr.ToInt64() + (i * Marshal.SizeOf(entry)));
                     entry = (FILE_INFO_3)Marshal.PtrToStructure(currentPtr, typeof(FILE_INFO_3));
 
                     list.Add(entry);

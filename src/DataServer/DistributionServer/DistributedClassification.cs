@@ -73,13 +73,13 @@ namespace DistributionServer
                 string StrOpenTag = "<t>";
                 string StrCloseTag = "</t>";
                 int pos_start = ctag.IndexOf(StrOpenTag) + StrOpenTag.Length;
-                int pos_end = ctag.IndexOf(StrCloseTag);
-                while (pos_end > 0)
+                int pos_end = ctag.IndexOf(StrCloseTag, pos_start);
+                while (pos_end > 0 && pos_start >= StrOpenTag.Length)
                 {
                     string cstring = ctag.Substring(pos_start, pos_end - pos_start);
                     ctag = ctag.Replace(StrOpenTag + cstring + StrCloseTag, "");
                     pos_start = ctag.IndexOf(StrOpenTag) + StrOpenTag.Length;
-                    pos_end = ctag.IndexOf(StrCloseTag);
+                    pos_end = ctag.IndexOf(StrCloseTag, pos_start);
                 }
             }
             catch (Exception ex)

@@ -148,10 +148,11 @@ namespace DistributionServer
             int Counter = 0;
             MemoryStream ms = new MemoryStream();
             System.Text.StringBuilder text = new System.Text.StringBuilder();
+            ZipArchive objArchive = null;
 
             try
             {
-                ZipArchive objArchive = ZipFile.OpenRead(strFileName);
+                objArchive = ZipFile.OpenRead(strFileName);
                 IEnumerable<ZipArchiveEntry> slideEntries = objArchive.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
                 foreach (ZipArchiveEntry slideEntry in slideEntries)
                 {
@@ -176,6 +177,10 @@ namespace DistributionServer
             {
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
+                if (objArchive != null)
+                {
+                    objArchive.Dispose();
+                }
             }
 
         }

@@ -454,12 +454,14 @@ namespace DistributionServer
             List<string> dirs = new List<string>();
             try
             {
-                dirs = new List<string>(Directory.EnumerateDirectories(FolderPath, "*", SearchOption.AllDirectories));
-                for (int i = 0; i < dirs.Count(); i++)
+                dirs = new List<string>(Directory.EnumerateDirectories(FolderPath, searchPattern));
+                List<string> folders = new List<string>(Directory.EnumerateDirectories(FolderPath));
+                for (int i = 0; searchOpt == SearchOption.AllDirectories && i < folders.Count(); i++)
                 {
                     try
                     {
-                        Directory.GetDirectories(dirs[i]);
+                        dirs.AddRange(Directory.GetDirectories(folders[i], searchPattern));
+                        folders.AddRange(Directory.GetDirectories(folders[i]));
                     }
                     catch (Exception ex)
                     {
@@ -742,7 +744,7 @@ namespace DistributionServer
                 {
                     cmd.Parameters.AddWithValue("@TableName", (object)TableName ?? DBNull.Value);
                     object result = cmd.ExecuteScalar();
-                    bIsSuccess = true;
+                    bIsSuccess = result != null;
                 }
             }
             catch
@@ -757,15 +759,16 @@ namespace DistributionServer
         {
             bool bIsSuccess = false;
 
-            string sql = "SELECT OBJECT_ID(@ObjectName)";
+            string sql = "SELECT COL_LENGTH(@TableName, @ColumnName)";
 
             try
             {
                 using (SqlCommand cmd = new SqlCommand(sql, m_SqlConnection))
                 {
-                    cmd.Parameters.AddWithValue("@ObjectName", TableName + ".[" + ColumnName + "]");
+                    cmd.Parameters.AddWithValue("@TableName", TableName);
+                    cmd.Parameters.AddWithValue("@ColumnName", ColumnName);
                     object result = cmd.ExecuteScalar();
-                    bIsSuccess = true;
+                    bIsSuccess = result != DBNull.Value;
                 }
             }
             catch
