@@ -31,7 +31,7 @@ namespace DistributionServer
         {
             public void ClassifyFile(FileInfo objFileInfo, ParallelLoopState state)
             {
-                var my = default(object); var i = default(bool); var p = default(bool); var x = default(bool); var y = default(bool); var use = default(bool); var bif = default(bool); var bix = default(bool); var bison = default(bool); var bisHidden = default(bool); var tag = default(string); var strFileLogicalPath = default(string); IEnumerable<FSAShareInfo> share0 = null; string sharePath = default(string); string localpath = default(string); int index = default(int); IEnumerable<FSAShareInfo> linuxfile = default(IEnumerable<FSAShareInfo>); IEnumerable<FSAShareInfo> share1 = default(IEnumerable<FSAShareInfo>); string sharePath1 = default(string); string localpath1 = default(string); int index1 = default(int); var strMessage5 = default(string); var strLinuxFileLogicalPath = ""; var strMessage6 = default(string); var strData = default(string); var strData1 = default(string); var strData2 = default(string); var strData3 = default(string); var strData4 = default(string); string str = default(string); string strFileContent = default(string); var stream = default(Stream); var str1 = default(string); var str2 = default(string); var str3 = default(string); var listStreams = default(List<Stream>); var fileStream = default(FileStream); string str4 = default(string); var fileStream1 = default(FileStream); var stream1 = default(Stream); var fileStream2 = default(FileStream); var list = default(List<Stream>); var fileStream3 = default(FileStream); var fileStream4 = default(FileStream); var fileStream5 = default(FileStream); var fileStream6 = default(FileStream); var fileStream7 = default(FileStream);
+                var tag = default(string); var strFileLogicalPath = default(string); IEnumerable<FSAShareInfo> share0 = null; string sharePath = default(string); string localpath = default(string); int index = default(int); IEnumerable<FSAShareInfo> linuxfile = default(IEnumerable<FSAShareInfo>); IEnumerable<FSAShareInfo> share1 = default(IEnumerable<FSAShareInfo>); string sharePath1 = default(string); string localpath1 = default(string); int index1 = default(int); var strMessage5 = default(string); var strLinuxFileLogicalPath = ""; var strMessage6 = default(string); var strData = default(string); var strData1 = default(string); var strData2 = default(string); var strData3 = default(string); var strData4 = default(string); string str = default(string); string strFileContent = default(string); var stream = default(Stream); var str1 = default(string); var str2 = default(string); var str3 = default(string); var listStreams = default(List<Stream>); var fileStream = default(FileStream); string str4 = default(string); var fileStream1 = default(FileStream); var stream1 = default(Stream); var fileStream2 = default(FileStream); var list = default(List<Stream>); var fileStream3 = default(FileStream); var fileStream4 = default(FileStream); var fileStream5 = default(FileStream); var fileStream6 = default(FileStream); var fileStream7 = default(FileStream);
                 try
                 {
                     tag = string.Empty;
@@ -39,18 +39,9 @@ namespace DistributionServer
                     List<string> list1 = new List<string>();
                     try
                     {
-                        i = false;
-                        try
+                        lock (gv.Locker_FileLog)
                         {
-                            Monitor.Enter(my = gv.Locker_FileLog, ref i);
                             gv.WriteErrorLog("Start File Name : " + objFileInfo.FullName, "", gv.m_LogFolderpath, false, false);
-                        }
-                        finally
-                        {
-                            if (i)
-                            {
-                                Monitor.Exit(my);
-                            }
                         }
                     }
                     catch
@@ -70,10 +61,8 @@ namespace DistributionServer
                     }
                     if (!File.Exists(objFileInfo.FullName))
                     {
-                        p = false;
-                        try
+                        lock (gv.Locker_FailedFilesCount)
                         {
-                            Monitor.Enter(my = gv.Locker_FailedFilesCount, ref p);
                             if (FileServer == "")
                             {
                                 FileServer = gv.m_FileServer;
@@ -105,19 +94,10 @@ namespace DistributionServer
                                 return;
                             }
                         }
-                        finally
-                        {
-                            if (p)
-                            {
-                                Monitor.Exit(my);
-                            }
-                        }
                         return;
                     }
-                    x = false;
-                    try
+                    lock (gv.Locker_FileSizeCount)
                     {
-                        Monitor.Enter(my = gv.Locker_FileSizeCount, ref x);
                         double num = (float)objFileInfo.Length / 1024f / 1024f;
                         gv.dScannedFileInGB = gv.dScannedFileInGB + num / 1024;
                         if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && num > 80)
@@ -126,32 +106,16 @@ namespace DistributionServer
                             return;
                         }
                     }
-                    finally
-                    {
-                        if (x)
-                        {
-                            Monitor.Exit(my);
-                        }
-                    }
                     if (gv.NotSupportedFileExtention.Contains(objFileInfo.Extension))
                     {
-                        y = false;
-                        try
+                        lock (gv.Locker_FailedFilesCount)
                         {
-                            Monitor.Enter(my = gv.Locker_FailedFilesCount, ref y);
                             if (FileServer == "")
                             {
                                 FileServer = gv.m_FileServer;
                             }
                             FileServer = gv.m_FileServer;
                             gv.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File type is not supported.", DateTime.Now, "", FileServer, ProfileID, 0, 0, "", "");
-                        }
-                        finally
-                        {
-                            if (y)
-                            {
-                                Monitor.Exit(my);
-                            }
                         }
                         return;
                     }
@@ -373,10 +337,8 @@ namespace DistributionServer
                                 {
                                     try
                                     {
-                                        bool flag = false;
-                                        try
+                                        lock (gv.Locker_Tags)
                                         {
-                                            Monitor.Enter(my = gv.Locker_Tags, ref flag);
                                             if (gv.m_bOCREnable)
                                             {
                                                 strFileContent = "";
@@ -483,13 +445,6 @@ namespace DistributionServer
                                                 }
                                             }
                                         }
-                                        finally
-                                        {
-                                            if (flag)
-                                            {
-                                                Monitor.Exit(my);
-                                            }
-                                        }
                                     }
                                     catch (Exception ex)
                                     {
@@ -500,10 +455,8 @@ namespace DistributionServer
                                                 errorDetail.bIsSuccess = false;
                                                 errorDetail.strErrorMessage = ex.Message;
                                                 gv.NotSupportedFileExtention.Add(objFileInfo.Extension);
-                                                bool flag1 = false;
-                                                try
+                                                lock (gv.Locker_FailedFilesCount)
                                                 {
-                                                    Monitor.Enter(my = gv.Locker_FailedFilesCount, ref flag1);
                                                     if (FileServer == "")
                                                     {
                                                         FileServer = gv.m_FileServer;
@@ -518,17 +471,8 @@ namespace DistributionServer
                                                         gv.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ex.Message, DateTime.Now, "", FileServer, ProfileID, 0, 0, "", "");
                                                     }
                                                 }
-                                                finally
+                                                lock (gv.Locker_Tags)
                                                 {
-                                                    if (flag1)
-                                                    {
-                                                        Monitor.Exit(my);
-                                                    }
-                                                }
-                                                bool flag2 = false;
-                                                try
-                                                {
-                                                    Monitor.Enter(my = gv.Locker_Tags, ref flag2);
                                                     string str7 = "";
                                                     str1 = "";
                                                     if (gv.m_bOCREnable)
@@ -594,35 +538,19 @@ namespace DistributionServer
                                                         gv.ReadData(str1, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
                                                     }
                                                 }
-                                                finally
-                                                {
-                                                    if (flag2)
-                                                    {
-                                                        Monitor.Exit(my);
-                                                    }
-                                                }
                                             }
                                             else
                                             {
                                                 errorDetail.bIsSuccess = false;
                                                 errorDetail.strErrorMessage = "File not found " + objFileInfo.FullName;
-                                                bool flag3 = false;
-                                                try
+                                                lock (gv.Locker_FailedFilesCount)
                                                 {
-                                                    Monitor.Enter(my = gv.Locker_FailedFilesCount, ref flag3);
                                                     if (FileServer == "")
                                                     {
                                                         FileServer = gv.m_FileServer;
                                                     }
                                                     FileServer = gv.m_FileServer;
                                                     gv.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File not found.", DateTime.Now, "", FileServer, ProfileID, 0, 0, "", "");
-                                                }
-                                                finally
-                                                {
-                                                    if (flag3)
-                                                    {
-                                                        Monitor.Exit(my);
-                                                    }
                                                 }
                                                 return;
                                             }
@@ -651,10 +579,8 @@ namespace DistributionServer
                     }
                     if (errorDetail.bIsSuccess)
                     {
-                        use = false;
-                        try
+                        lock (gv.Locker_Tags)
                         {
-                            Monitor.Enter(my = gv.Locker_Tags, ref use);
                             {
                                 this.iLocalFileCount = this.iLocalFileCount + 1;
                                 strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
@@ -823,13 +749,6 @@ namespace DistributionServer
                                 }
                             }
                         }
-                        finally
-                        {
-                            if (use)
-                            {
-                                Monitor.Exit(my);
-                            }
-                        }
                     }
                     else
                     {
@@ -837,29 +756,18 @@ namespace DistributionServer
                         {
                             if (this.bIsFirst)
                             {
-                                bif = false;
-                                try
+                                lock (gv.Locker_FailedFilesCount)
                                 {
-                                    Monitor.Enter(my = gv.Locker_FailedFilesCount, ref bif);
                                     if (!gv.FailedFiles.Contains(objFileInfo))
                                     {
                                         gv.FailedFiles.Add(objFileInfo);
                                     }
                                 }
-                                finally
-                                {
-                                    if (bif)
-                                    {
-                                        Monitor.Exit(my);
-                                    }
-                                }
                             }
                             else
                             {
-                                bix = false;
-                                try
+                                lock (gv.Locker_FailedFilesCount)
                                 {
-                                    Monitor.Enter(my = gv.Locker_FailedFilesCount, ref bix);
                                     strMessage5 = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
                                     if (strMessage5.Split(new char[] { '\\' }).Count() > 2)
                                     {
@@ -870,13 +778,6 @@ namespace DistributionServer
                                         errorDetail.strErrorMessage = "File is failed to be classified.";
                                     }
                                     gv.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, errorDetail.strErrorMessage, DateTime.Now, "", FileServer, ProfileID, 0, 0, "", "");
-                                }
-                                finally
-                                {
-                                    if (bix)
-                                    {
-                                        Monitor.Exit(my);
-                                    }
                                 }
                             }
                         }
@@ -889,28 +790,17 @@ namespace DistributionServer
                     {
                         if (this.bIsFirst)
                         {
-                            bison = false;
-                            try
+                            lock (gv.Locker_FailedFilesCount)
                             {
-                                Monitor.Enter(my = gv.Locker_FailedFilesCount, ref bison);
                                 if (!gv.FailedFiles.Contains(objFileInfo))
                                 {
                                     gv.FailedFiles.Add(objFileInfo);
                                 }
                                 return;
                             }
-                            finally
-                            {
-                                if (bison)
-                                {
-                                    Monitor.Exit(my);
-                                }
-                            }
                         }
-                        bisHidden = false;
-                        try
+                        lock (gv.Locker_FailedFilesCount)
                         {
-                            Monitor.Enter(my = gv.Locker_FailedFilesCount, ref bisHidden);
                             strMessage6 = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
                             if (strMessage6.Split(new char[] { '\\' }).Count() > 2)
                             {
@@ -964,13 +854,6 @@ namespace DistributionServer
                                 {
                                     gv.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ex.Message, DateTime.Now, "", FileServer, ProfileID, 0, 0, "", "");
                                 }
-                            }
-                        }
-                        finally
-                        {
-                            if (bisHidden)
-                            {
-                                Monitor.Exit(my);
                             }
                         }
                     }
