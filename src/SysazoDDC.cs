@@ -98,7 +98,7 @@ namespace DistributionServer
                     }
                     lock (gv.Locker_FileSizeCount)
                     {
-                        double num = (float)objFileInfo.Length / 1024f / 1024f;
+                        double num = objFileInfo.Length / 1024f / 1024f;
                         gv.dScannedFileInGB = gv.dScannedFileInGB + num / 1024;
                         if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && num > 80)
                         {
@@ -154,7 +154,7 @@ namespace DistributionServer
                     {
                         if ((objFileInfo.Extension.Equals(".docx", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".docm", StringComparison.OrdinalIgnoreCase)))
                         {
-                            if (objFileInfo.Length > (long)0)
+                            if (objFileInfo.Length > 0)
                             {
                                 strData = gv.ParseData(objFileInfo, "word/document.xml", ref errorDetail);
                                 gv.ReadData(strData, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
@@ -171,7 +171,7 @@ namespace DistributionServer
                             {
                                 if ((objFileInfo.Extension.Equals(".pptx", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".pptm", StringComparison.OrdinalIgnoreCase)))
                                 {
-                                    if (objFileInfo.Length > (long)0)
+                                    if (objFileInfo.Length > 0)
                                     {
                                         strData2 = gv.ParsePPT(objFileInfo, ref errorDetail);
                                         gv.ReadData(strData2, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
@@ -200,7 +200,7 @@ namespace DistributionServer
                         if (objFileInfo.Extension.Equals(".txt", StringComparison.OrdinalIgnoreCase))
                         {
                             strData4 = "";
-                            if (objFileInfo.Length < (long)105730000)
+                            if (objFileInfo.Length < 105730000)
                             {
                                 fileStream = File.Open(objFileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                                 try
@@ -287,7 +287,7 @@ namespace DistributionServer
                                 }
                                 if (gv.m_bOCREnable)
                                 {
-                                    if (gv.OCRFileExtention.Contains<string>(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                                    if (gv.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                     {
                                         listStreams = new List<Stream>();
                                         fileStream = File.OpenRead(objFileInfo.FullName);
@@ -314,7 +314,7 @@ namespace DistributionServer
                             }
                             else
                             {
-                                if (gv.ImageFileExtention.Contains<string>(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                                if (gv.ImageFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                 {
                                     str4 = "";
                                     fileStream1 = File.OpenRead(objFileInfo.FullName);
@@ -354,7 +354,7 @@ namespace DistributionServer
                                                 {
                                                     filterReader?.Dispose();
                                                 }
-                                                if (gv.OCRFileExtention.Contains<string>(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                                                if (gv.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                                 {
                                                     gv.WriteErrorLog("Get All Images From File   ", "", gv.m_LogFolderpath, false, false);
                                                     list = new List<Stream>();
@@ -478,7 +478,7 @@ namespace DistributionServer
                                                     if (gv.m_bOCREnable)
                                                     {
                                                         gv.WriteErrorLog("No Filter Define Get All Images From File   ", "", gv.m_LogFolderpath, false, false);
-                                                        if (gv.OCRFileExtention.Contains<string>(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                                                        if (gv.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                                         {
                                                             listStreams = new List<Stream>();
                                                             if ((objFileInfo.Extension.Equals(".doc", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".odg", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".ott", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".rtf", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".xml", StringComparison.OrdinalIgnoreCase)))
@@ -724,7 +724,7 @@ namespace DistributionServer
 
                             if (gv.m_bOCREnable)
                             {
-                                if ((this.iLocalFileCount != 0 ? this.iLocalFileCount > 10 : false))
+                                if (this.iLocalFileCount > 10)
                                 {
                                     gv.WriteErrorLog("Insert Data in Waiting List (GetSensitive) : ", "", gv.m_LogFolderpath, false, false);
                                     this.iLocalFileCount = 0;
@@ -737,7 +737,7 @@ namespace DistributionServer
                             }
                             else
                             {
-                                if ((this.iLocalFileCount != 0 ? this.iLocalFileCount > 100 : false))
+                                if (this.iLocalFileCount > 100)
                                 {
                                     gv.WriteErrorLog("Insert Data in Waiting List(GetSensitive 1) : ", "", gv.m_LogFolderpath, false, false);
                                     this.iLocalFileCount = 0;

@@ -32,7 +32,7 @@ namespace DistributionServer
                 }
                 byte value = Convert.ToByte(sub, 16);
 
-                int ithash = (int)value;
+                int ithash = value;
                 ithash ^= 9000;
 
                 byte output1 = (byte)ithash;
@@ -73,7 +73,7 @@ namespace ZalveDex
                 }
                 byte value = Convert.ToByte(sub, 16);
 
-                int ithash = (int)value;
+                int ithash = value;
                 ithash ^= 9000;
 
                 byte output1 = (byte)ithash;
