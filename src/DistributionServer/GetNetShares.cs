@@ -74,7 +74,7 @@ namespace DistributionServer
             do
             {
                 IntPtr bufPtr = IntPtr.Zero;
-                nStatus = NetShareEnum(server, 2, out bufPtr, -1, out entriesRead, out totalEntries, ref hResume);
+                nStatus = NetShareEnum(server, 2, out bufPtr, MAX_PREFERRED_LENGTH, out entriesRead, out totalEntries, ref hResume);
                 if (entriesRead > 0)
                 {
                     Type type = typeof(SHARE_INFO_2);
@@ -223,7 +223,7 @@ namespace DistributionServer
             int ret = NetFileEnum(server, null, null, 3,
                     ref buf_ptr, MAX_PREFERRED_LENGTH,
                    out entriesread, out totalentries, IntPtr.Zero);
-            if (ret == 0)
+            if (ret == (int)NERR.NERR_Success)
             {
                 for (int i = 0; i < entriesread; i++)
                 {

@@ -573,9 +573,9 @@ namespace DistributionServer
 
                     switch (errorcode)
                     {
-                        case 0:
+                        case (int)GetNetShares.NET_API_STATUS.NERR_Success:
                             break;
-                        case 1219:
+                        case (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT:
                             break;
                         case 71:
                             break;

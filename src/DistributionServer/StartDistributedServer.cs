@@ -343,10 +343,10 @@ namespace DistributionServer
                             switch (errorNumber)
                             {
                                 //For ConnectionSuccesss
-                                case 0:
+                                case (int)GetNetShares.NET_API_STATUS.NERR_Success:
                                     break;
                                 //For Multiple Connection
-                                case 1219:
+                                case (int)GetNetShares.NET_API_STATUS.ERROR_SESSION_CREDENTIAL_CONFLICT:
                                     break;
                                 default:
                                     if (errorNumber != 71)
