@@ -61,17 +61,17 @@ namespace DistributionServer
                 UNCToLogicalPath = new Dictionary<string, string>();
                 List<string> lstShareFolders = new List<string>();
 
-                List<String> FileTypes = new List<String>();
-                List<String> UnWantedFileTypes = new List<String>();
-
-                List<String> ExcludeWildCardFileTypes = new List<String>();
+                List<String> ExcludeFileTypes = new List<String>();
                 List<String> IncludeWildCardFileTypes = new List<String>();
+
+                List<String> IncludeFileTypes = new List<String>();
+                List<String> ExcludeWildCardFileTypes = new List<String>();
 
 
                 List<String> TempFileTypes = new List<String>();
                 string WildCardString = "&?[]!-#*%";
 
-                List<XMLManager.Pattern> CaseInsensitiveList = new List<XMLManager.Pattern>();
+                List<XMLManager.Pattern> RegexList = new List<XMLManager.Pattern>();
                 List<XMLManager.Pattern> CaseSensitiveList = new List<XMLManager.Pattern>();
                 List<XMLManager.Pattern> PhraseList = new List<XMLManager.Pattern>();
                 ulong iFileSize = 99999999999999;
@@ -196,53 +196,53 @@ namespace DistributionServer
                 if (ObjProfile.FileMask.Mode == "Include Selected")
                 {
                     ObjProfile.FileMask.Masks.FileTypes = ObjProfile.FileMask.Masks.FileTypes.Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList<string>();
-                    UnWantedFileTypes = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                    IncludeWildCardFileTypes = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
 
                         if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("*."))
                         {
-                            ExcludeWildCardFileTypes.Add(ObjProfile.FileMask.Masks.FileTypes[i].TrimStart('*'));
+                            IncludeFileTypes.Add(ObjProfile.FileMask.Masks.FileTypes[i].TrimStart('*'));
                         }
                         else if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("."))
                         {
-                            ExcludeWildCardFileTypes.Add(ObjProfile.FileMask.Masks.FileTypes[i]);
+                            IncludeFileTypes.Add(ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                         else
                         {
-                            ExcludeWildCardFileTypes.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
+                            IncludeFileTypes.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
 
-                    ExcludeWildCardFileTypes = ExcludeWildCardFileTypes.Except(UnWantedFileTypes).ToList();
+                    IncludeFileTypes = IncludeFileTypes.Except(IncludeWildCardFileTypes).ToList();
 
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
-                    IncludeWildCardFileTypes = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                    ExcludeWildCardFileTypes = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("*."))
                         {
-                            FileTypes.Add(ObjProfile.FileMask.Masks.FileTypes[i].TrimStart('*'));
+                            ExcludeFileTypes.Add(ObjProfile.FileMask.Masks.FileTypes[i].TrimStart('*'));
                         }
                         else if (ObjProfile.FileMask.Masks.FileTypes[i].StartsWith("."))
                         {
-                            FileTypes.Add(ObjProfile.FileMask.Masks.FileTypes[i]);
+                            ExcludeFileTypes.Add(ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                         else
                         {
-                            FileTypes.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
+                            ExcludeFileTypes.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
 
-                    FileTypes = FileTypes.Except(IncludeWildCardFileTypes).ToList();
+                    ExcludeFileTypes = ExcludeFileTypes.Except(ExcludeWildCardFileTypes).ToList();
 
                 }
 
                 #region Making List of Pattern
                 Connection ObjConnection = new Connection();
-                MakeListOfPattern(ObjProfile, CaseInsensitiveList, CaseSensitiveList, PhraseList);
+                MakeListOfPattern(ObjProfile, RegexList, CaseSensitiveList, PhraseList);
                 #endregion
 
                 #region Authentication
@@ -392,7 +392,7 @@ namespace DistributionServer
 
                             WriteErrorLog("Get All Regex Count : " + bIsGetAllCount.ToString(), "", m_LogFolderpath);
                             WriteErrorLog("Error Data Flow SQLite to Main DB : " + m_bSQLiteToMainDB.ToString(), "", m_LogFolderpath);
-                            bMatchCount = new bool[CaseInsensitiveList.Count() + PhraseList.Count() + CaseSensitiveList.Count()];
+                            bMatchCount = new bool[RegexList.Count() + PhraseList.Count() + CaseSensitiveList.Count()];
                             WriteErrorLog("Number of Patterns : " + bMatchCount.Count().ToString(), "", m_LogFolderpath);
                             WriteErrorLog("Folder Path : " + FolderPath, "", m_LogFolderpath);
 
@@ -411,7 +411,7 @@ namespace DistributionServer
                                     var lstAllDirectories = Directory.GetDirectories(lstFolderPathList[0]);
                                     lstFolderPathList.AddRange(lstAllDirectories);
                                     DirectoryInfo userDir = new DirectoryInfo(lstFolderPathList[0]);
-                                    GetAllFilesFromFolder(ObjProfile, userDir, TempFileTypes, iFileSize, ExcludeWildCardFileTypes, FileTypes, UnWantedFileTypes, IncludeWildCardFileTypes, CaseInsensitiveList, PhraseList, CaseSensitiveList, ObjProfile.Dataset.Sharefolders[a].Server, ProfileID);
+                                    GetAllFilesFromFolder(ObjProfile, userDir, TempFileTypes, iFileSize, IncludeFileTypes, ExcludeFileTypes, IncludeWildCardFileTypes, ExcludeWildCardFileTypes, RegexList, PhraseList, CaseSensitiveList, ObjProfile.Dataset.Sharefolders[a].Server, ProfileID);
                                 }
                                 catch (Exception exFolder)
                                 {
@@ -466,11 +466,11 @@ namespace DistributionServer
                     WriteErrorLog("Failed File Process : ", "", m_LogFolderpath);
                     if (m_FolderClassification)
                     {
-                        GetSensitiveFolder(ObjProfile, FailedFiles, CaseInsensitiveList, PhraseList, CaseSensitiveList, "", ProfileID, false);
+                        GetSensitiveFolder(ObjProfile, FailedFiles, RegexList, PhraseList, CaseSensitiveList, "", ProfileID, false);
                     }
                     else
                     {
-                        GetSensitive(ObjProfile, FailedFiles, CaseInsensitiveList, PhraseList, CaseSensitiveList, "", ProfileID, false);
+                        GetSensitive(ObjProfile, FailedFiles, RegexList, PhraseList, CaseSensitiveList, "", ProfileID, false);
                     }
                 }
                 if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
@@ -588,9 +588,9 @@ namespace DistributionServer
         /// <summary>
         /// The profile's patterns by type (regular expressions, case-sensitive strings, strings), built-in ones decrypted, and the templates of each pattern.
         /// </summary>
-        private void MakeListOfPattern(XMLManager.Profile ObjProfile, List<XMLManager.Pattern> CaseInsensitiveList, List<XMLManager.Pattern> CaseSensitiveList, List<XMLManager.Pattern> PhraseList)
+        private void MakeListOfPattern(XMLManager.Profile ObjProfile, List<XMLManager.Pattern> RegexList, List<XMLManager.Pattern> CaseSensitiveList, List<XMLManager.Pattern> PhraseList)
         {
-            List<String> Guid = new List<string>();
+            List<String> PatternNames = new List<string>();
             CommonTask common = new CommonTask();
             byte[] key1 = Convert.FromBase64String("zmp1RDH9unZi4ZCC9AgOvhUfO9fEngkO6ns9UbPy4Ok=");
             byte[] iv1 = Convert.FromBase64String("pwQbvm5JN4VL/uUI3w9bBA==");
@@ -614,16 +614,16 @@ namespace DistributionServer
                                         ObjTempVsPattern.Pattern.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
                                     }
 
-                                    if (!Guid.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
+                                    if (!PatternNames.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
                                     {
-                                        byte[] dd = null;
-                                        Guid.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
+                                        byte[] CipherText = null;
+                                        PatternNames.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
                                         if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Type == "Regular Expression")
                                         {
                                             if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
                                             {
-                                                dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
+                                                CipherText = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(CipherText, key1, iv1);
                                             }
                                             if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.StartsWith("^") || ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.StartsWith("$"))
                                             {
@@ -637,14 +637,14 @@ namespace DistributionServer
                                                 ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor.TrimEnd('$');
                                                 ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
                                             }
-                                            CaseInsensitiveList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
+                                            RegexList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
                                         }
                                         else if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Type == "Case Sensitive String")
                                         {
                                             if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
                                             {
-                                                dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
+                                                CipherText = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(CipherText, key1, iv1);
                                             }
                                             ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
                                             CaseSensitiveList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
@@ -653,8 +653,8 @@ namespace DistributionServer
                                         {
                                             if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchType == "Default")
                                             {
-                                                dd = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(dd, key1, iv1);
+                                                CipherText = Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
+                                                ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = common.DecryptStringFromBytes_Aes(CipherText, key1, iv1);
                                             }
                                             ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = @"\b" + ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor + @"\b";
                                             PhraseList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k]);
