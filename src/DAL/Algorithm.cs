@@ -191,7 +191,7 @@ namespace DAL
         /// <summary>
         /// Australian tax file number: nine digits, weights 1 4 3 7 5 8 6 9 10, sum divisible by 11.
         /// </summary>
-        public bool Tax_File_Numbe(string Value)
+        public bool Tax_File_Number(string Value)
         {
             try
             {

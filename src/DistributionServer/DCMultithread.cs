@@ -688,9 +688,9 @@ namespace DistributionServer
             {
                 if (string.IsNullOrEmpty(LogFolderpath))
                 {
-                    string sIndigoAccerlatorFolderPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly()
+                    string sExecutingFolderPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly()
                         .Location);
-                    LogFolderpath = sIndigoAccerlatorFolderPath.TrimEnd('\\') + "\\Logs";
+                    LogFolderpath = sExecutingFolderPath.TrimEnd('\\') + "\\Logs";
                 }
                 if (!Directory.Exists(LogFolderpath))
                 {

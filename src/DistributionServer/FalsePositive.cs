@@ -108,7 +108,7 @@ namespace DistributionServer
                 else if (ObjPattern.Checksum == "Tax File Number(TFN)")
                 {
                     Value = ObjAlgo.RemoveAllSeparator(Value);
-                    bIsSuccess = ObjAlgo.Tax_File_Numbe(Value);
+                    bIsSuccess = ObjAlgo.Tax_File_Number(Value);
                 }
                 else if (ObjPattern.Checksum == "Verhoeff")
                 {
