@@ -31,12 +31,12 @@ namespace DistributionServer
         {
             public void ClassifyFile(FileInfo objFileInfo, ParallelLoopState state)
             {
-                var tag = default(string); var strFileLogicalPath = default(string); IEnumerable<FSAShareInfo> share0 = null; string sharePath = default(string); string localpath = default(string); int index = default(int); IEnumerable<FSAShareInfo> linuxfile = default(IEnumerable<FSAShareInfo>); IEnumerable<FSAShareInfo> share1 = default(IEnumerable<FSAShareInfo>); string sharePath1 = default(string); string localpath1 = default(string); int index1 = default(int); var strMessage5 = default(string); var strLinuxFileLogicalPath = ""; var strMessage6 = default(string); var strData = default(string); var strData1 = default(string); var strData2 = default(string); var strData3 = default(string); var strData4 = default(string); string str = default(string); string strFileContent = default(string); var stream = default(Stream); var str1 = default(string); var str2 = default(string); var str3 = default(string); var listStreams = default(List<Stream>); var fileStream = default(FileStream); string str4 = default(string); var fileStream1 = default(FileStream); var stream1 = default(Stream); var fileStream2 = default(FileStream); var list = default(List<Stream>); var fileStream3 = default(FileStream); var fileStream4 = default(FileStream); var fileStream5 = default(FileStream); var fileStream6 = default(FileStream); var fileStream7 = default(FileStream);
+                var tag = default(string); var strFileLogicalPath = default(string); IEnumerable<FSAShareInfo> share0 = null; string sharePath = default(string); string localpath = default(string); int index = default(int); IEnumerable<FSAShareInfo> linuxfile = default(IEnumerable<FSAShareInfo>); IEnumerable<FSAShareInfo> share1 = default(IEnumerable<FSAShareInfo>); string sharePath1 = default(string); string localpath1 = default(string); int index1 = default(int); var strLinuxFileLogicalPath = ""; var strData = default(string); var strData1 = default(string); var strData2 = default(string); var strData3 = default(string); var strData4 = default(string); string str = default(string); string strFileContent = default(string); var stream = default(Stream); var str1 = default(string); var str2 = default(string); var str3 = default(string); var listStreams = default(List<Stream>); var fileStream = default(FileStream); string strImageText = default(string); var fileStream1 = default(FileStream); var stream1 = default(Stream); var fileStream2 = default(FileStream); var list = default(List<Stream>); var fileStream3 = default(FileStream); var fileStream4 = default(FileStream); var fileStream5 = default(FileStream); var fileStream6 = default(FileStream); var fileStream7 = default(FileStream);
                 try
                 {
                     tag = string.Empty;
                     List<string> tagList = new List<string>();
-                    List<string> list1 = new List<string>();
+                    List<string> patternTempList = new List<string>();
                     try
                     {
                         lock (gv.Locker_FileLog)
@@ -98,9 +98,9 @@ namespace DistributionServer
                     }
                     lock (gv.Locker_FileSizeCount)
                     {
-                        double num = objFileInfo.Length / 1024f / 1024f;
-                        gv.dScannedFileInGB = gv.dScannedFileInGB + num / 1024;
-                        if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && num > 80)
+                        double dFileSizeInMB = objFileInfo.Length / 1024f / 1024f;
+                        gv.dScannedFileInGB = gv.dScannedFileInGB + dFileSizeInMB / 1024;
+                        if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && dFileSizeInMB > 80)
                         {
                             gv.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", DateTime.Now, "", FileServer, ProfileID, 0, 0, "", "");
                             return;
@@ -149,7 +149,7 @@ namespace DistributionServer
                     DateTime lastWriteTime = objFileInfo.LastWriteTime;
                     DateTime lastAccessTime = objFileInfo.LastAccessTime;
                     ErrorDetail errorDetail = new ErrorDetail();
-                    int[] numArray = new int[(this.IRegexProfileCollection.Count() + this.IStringProfileCollection.Count() + this.ICaseStringProfileCollection.Count())];
+                    int[] iMatchCount = new int[(this.IRegexProfileCollection.Count() + this.IStringProfileCollection.Count() + this.ICaseStringProfileCollection.Count())];
                     if ((objFileInfo.Extension.Equals(".docx", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".xlsx", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".pptx", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".odt", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".ods", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".odp", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".pptm", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".docm", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".xlsm", StringComparison.OrdinalIgnoreCase)))
                     {
                         if ((objFileInfo.Extension.Equals(".docx", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".docm", StringComparison.OrdinalIgnoreCase)))
@@ -157,7 +157,7 @@ namespace DistributionServer
                             if (objFileInfo.Length > 0)
                             {
                                 strData = gv.ParseData(objFileInfo, "word/document.xml", ref errorDetail);
-                                gv.ReadData(strData, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                gv.ReadData(strData, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                             }
                         }
                         else
@@ -165,7 +165,7 @@ namespace DistributionServer
                             if ((objFileInfo.Extension.Equals(".xlsx", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".xlsm", StringComparison.OrdinalIgnoreCase)))
                             {
                                 strData1 = gv.ParseDataXl(objFileInfo, "xl/sharedStrings.xml", ref errorDetail);
-                                gv.ReadData(strData1, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                gv.ReadData(strData1, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                             }
                             else
                             {
@@ -174,7 +174,7 @@ namespace DistributionServer
                                     if (objFileInfo.Length > 0)
                                     {
                                         strData2 = gv.ParsePPT(objFileInfo, ref errorDetail);
-                                        gv.ReadData(strData2, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                        gv.ReadData(strData2, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                     }
                                 }
                                 else
@@ -182,13 +182,13 @@ namespace DistributionServer
                                     if ((objFileInfo.Extension.Equals(".ods", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".odp", StringComparison.OrdinalIgnoreCase) || objFileInfo.Extension.Equals(".odt", StringComparison.OrdinalIgnoreCase)))
                                     {
                                         strData3 = gv.ParseDataOds(objFileInfo, "content.xml", ref errorDetail);
-                                        gv.ReadData(strData3, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                        gv.ReadData(strData3, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                     }
                                     else
                                     {
                                         if (!gv.m_bOCREnable)
                                         {
-                                            gv.ParseData(objFileInfo.FullName, "content.xml", this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                            gv.ParseData(objFileInfo.FullName, "content.xml", this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                         }
                                     }
                                 }
@@ -227,7 +227,7 @@ namespace DistributionServer
                                 {
                                     fileStream?.Dispose();
                                 }
-                                gv.ReadData(strData4, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                gv.ReadData(strData4, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                             }
                             else
                             {
@@ -248,12 +248,12 @@ namespace DistributionServer
                                                 {
                                                     continue;
                                                 }
-                                                gv.ReadData(strData4, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                                gv.ReadData(strData4, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                                 strData4 = "";
                                             }
                                             if (strData4 != "")
                                             {
-                                                gv.ReadData(strData4, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                                gv.ReadData(strData4, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                             }
                                         }
                                         finally
@@ -310,28 +310,28 @@ namespace DistributionServer
                                     }
                                 }
                                 str1 = string.Concat(str1, Environment.NewLine, str2);
-                                gv.ReadData(str1, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                gv.ReadData(str1, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                             }
                             else
                             {
                                 if (gv.ImageFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                 {
-                                    str4 = "";
+                                    strImageText = "";
                                     fileStream1 = File.OpenRead(objFileInfo.FullName);
                                     try
                                     {
-                                        str4 = gv.ObjOCR.OCRTesseract(fileStream1, ref errorDetail);
+                                        strImageText = gv.ObjOCR.OCRTesseract(fileStream1, ref errorDetail);
                                     }
                                     finally
                                     {
                                         fileStream1?.Dispose();
                                     }
-                                    if (string.IsNullOrEmpty(str4))
+                                    if (string.IsNullOrEmpty(strImageText))
                                     {
                                         errorDetail = new ErrorDetail();
-                                        str4 = gv.ObjOCR.OCRTesseract(objFileInfo.FullName, ref errorDetail);
+                                        strImageText = gv.ObjOCR.OCRTesseract(objFileInfo.FullName, ref errorDetail);
                                     }
-                                    gv.ReadData(str4, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                    gv.ReadData(strImageText, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                 }
                                 else
                                 {
@@ -428,14 +428,14 @@ namespace DistributionServer
                                                     }
                                                 }
                                                 strFileContent = string.Concat(strFileContent, Environment.NewLine, str1);
-                                                gv.ReadData(strFileContent, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                                gv.ReadData(strFileContent, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                             }
                                             else
                                             {
                                                 FilterReader filterReader1 = new FilterReader(objFileInfo.FullName);
                                                 try
                                                 {
-                                                    gv.ReadData(filterReader1.ReadToEnd(), this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                                    gv.ReadData(filterReader1.ReadToEnd(), this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                                     filterReader1.Close();
                                                     filterReader1.Dispose();
                                                 }
@@ -535,7 +535,7 @@ namespace DistributionServer
                                                             listStreams = null;
                                                         }
                                                         str1 = string.Concat(str1, Environment.NewLine, str7);
-                                                        gv.ReadData(str1, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                                                        gv.ReadData(str1, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                                                     }
                                                 }
                                             }
@@ -621,10 +621,10 @@ namespace DistributionServer
                                 {
                                     strFileLogicalPath = strFileLogicalPath.Replace("?\\UNC\\", "\\\\");
                                 }
-                                string str5 = gv.PrepareTaggingString(ObjProfile.Templates, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, numArray, ref tagList, ref tag, ref list1);
-                                if (str5.Length < 10)
+                                string strTags = gv.PrepareTaggingString(ObjProfile.Templates, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, iMatchCount, ref tagList, ref tag, ref patternTempList);
+                                if (strTags.Length < 10)
                                 {
-                                    str5 = "";
+                                    strTags = "";
                                     gv.m_DeleteRecord.Add(strFileLogicalPath);
                                     if (gv.m_ComponentType == "linux")
                                     {
@@ -651,38 +651,38 @@ namespace DistributionServer
                                 }
                                 else
                                 {
-                                    string str7 = str5;
-                                    str5 = gv.removeTempTag(str5);
+                                    string strTemplateTags = strTags;
+                                    strTags = gv.removeTempTag(strTags);
                                     string[] strArrays = new string[] { lastWriteTime.ToString("MM"), "/", lastWriteTime.ToString("dd"), "/", lastWriteTime.ToString("yyyy"), " ", lastWriteTime.ToString("HH"), ":", lastWriteTime.ToString("mm"), ":", lastWriteTime.ToString("ss") };
-                                    string str8 = string.Concat(strArrays);
-                                    strArrays = new string[] { "<PCHK>", ObjProfile.ProfileChecksum.ToString(), "</PCHK><DATE>", str8, "</DATE><SIZE>", null, null };
+                                    string strLastWriteTime = string.Concat(strArrays);
+                                    strArrays = new string[] { "<PCHK>", ObjProfile.ProfileChecksum.ToString(), "</PCHK><DATE>", strLastWriteTime, "</DATE><SIZE>", null, null };
                                     long length = objFileInfo.Length;
                                     strArrays[5] = length.ToString();
                                     strArrays[6] = "</SIZE>";
-                                    string str9 = string.Concat(strArrays);
+                                    string strDateSize = string.Concat(strArrays);
                                     DateTime now = DateTime.Now;
                                     strArrays = new string[] { now.ToString("MM"), "/", now.ToString("dd"), "/", now.ToString("yyyy"), " ", now.ToString("HH"), ":", now.ToString("mm"), ":", now.ToString("ss") };
-                                    string str10 = string.Concat(strArrays);
+                                    string strClassifiedTime = string.Concat(strArrays);
                                     if (gv.m_ComponentType == "linux")
                                     {
-                                        gv.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_ddc", str5);
+                                        gv.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_ddc", strTags);
                                         gv.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "pi", ProfileID.ToString());
-                                        gv.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "DATE_SIZE", str9);
+                                        gv.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "DATE_SIZE", strDateSize);
                                         gv.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_comp", tag);
-                                        str5 = str7;
-                                        gv.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "ct", str10);
+                                        strTags = strTemplateTags;
+                                        gv.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "ct", strClassifiedTime);
                                     }
                                     else
                                     {
-                                        gv.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", str5);
+                                        gv.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", strTags);
                                         gv.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "pi", ProfileID.ToString());
-                                        gv.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "DATE_SIZE", str9);
+                                        gv.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "DATE_SIZE", strDateSize);
                                         gv.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_comp", tag);
-                                        str5 = str7;
-                                        gv.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", str10);
+                                        strTags = strTemplateTags;
+                                        gv.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", strClassifiedTime);
                                     }
 
-                                    numArray = new int[this.IRegexProfileCollection.Count()];
+                                    iMatchCount = new int[this.IRegexProfileCollection.Count()];
                                     File.SetLastWriteTime(objFileInfo.FullName, lastWriteTime);
                                     File.SetLastAccessTime(objFileInfo.FullName, lastAccessTime);
 
@@ -695,30 +695,30 @@ namespace DistributionServer
                                         errorDetail.bIsSuccess = true;
                                         errorDetail.strErrorMessage = "";
                                     }
-                                    gv.InsertFailedData(objFileInfo, str5, this.bIsFirst, ref gv.m_TempFailedDT, ref gv.m_CopyDataTable, errorDetail);
+                                    gv.InsertFailedData(objFileInfo, strTags, this.bIsFirst, ref gv.m_TempFailedDT, ref gv.m_CopyDataTable, errorDetail);
                                     string str11 = "{0}_{1}_{2}_{3}_{4}_{5}_{6}";
                                     object[] objArray = new object[] { now.ToString("yyyy"), now.ToString("MM"), now.ToString("dd"), now.ToString("HH"), now.ToString("mm"), now.ToString("ss"), now.ToString("tt") };
-                                    string str12 = string.Format(str11, objArray);
+                                    string strLastWriteDate = string.Format(str11, objArray);
                                     DateTime lastAccessTime1 = lastAccessTime;
                                     DateTime lastWriteTimeUtc = File.GetLastWriteTimeUtc(objFileInfo.FullName);
                                     if (DateTime.Compare(lastAccessTime1, lastWriteTimeUtc) < 0)
                                     {
                                         lastAccessTime1 = lastWriteTimeUtc;
                                     }
-                                    string str13 = string.Empty;
+                                    string strLastAccessDate = string.Empty;
                                     str11 = "{0}_{1}_{2}_{3}_{4}_{5}_{6}";
                                     objArray = new object[] { lastAccessTime1.ToString("yyyy"), lastAccessTime1.ToString("MM"), lastAccessTime1.ToString("dd"), lastAccessTime1.ToString("HH"), lastAccessTime1.ToString("mm"), lastAccessTime1.ToString("ss"), lastAccessTime1.ToString("tt") };
-                                    str13 = string.Format(str11, objArray);
+                                    strLastAccessDate = string.Format(str11, objArray);
                                     str11 = "<ps><fp>{0}</fp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr>";
-                                    objArray = new object[] { strFileLogicalPath, str12, str13, FileServer, ProfileID };
-                                    string str14 = string.Format(str11, objArray);
-                                    for (int idx = 0; idx < list1.Count(); idx++)
+                                    objArray = new object[] { strFileLogicalPath, strLastWriteDate, strLastAccessDate, FileServer, ProfileID };
+                                    string strRecordHeader = string.Format(str11, objArray);
+                                    for (int idx = 0; idx < patternTempList.Count(); idx++)
                                     {
-                                        string str15 = list1[idx].Replace(" ", "");
-                                        string item = list1[idx];
-                                        str5 = str5.Replace(string.Concat(">", str15, "<"), string.Concat(">", item, "<"));
+                                        string str15 = patternTempList[idx].Replace(" ", "");
+                                        string item = patternTempList[idx];
+                                        strTags = strTags.Replace(string.Concat(">", str15, "<"), string.Concat(">", item, "<"));
                                     }
-                                    this.strInterimFileContent = string.Concat(this.strInterimFileContent, str5.Replace("<ps>", str14), Environment.NewLine);
+                                    this.strInterimFileContent = string.Concat(this.strInterimFileContent, strTags.Replace("<ps>", strRecordHeader), Environment.NewLine);
                                 }
                             }
 
@@ -768,10 +768,10 @@ namespace DistributionServer
                             {
                                 lock (gv.Locker_FailedFilesCount)
                                 {
-                                    strMessage5 = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                    if (strMessage5.Split(new char[] { '\\' }).Count() > 2)
+                                    string strUncPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                    if (strUncPath.Split(new char[] { '\\' }).Count() > 2)
                                     {
-                                        FileServer = strMessage5.Split(new char[] { '\\' })[2];
+                                        FileServer = strUncPath.Split(new char[] { '\\' })[2];
                                     }
                                     if (errorDetail.strErrorMessage.StartsWith("Invalid character in the given encoding"))
                                     {
@@ -801,10 +801,10 @@ namespace DistributionServer
                         }
                         lock (gv.Locker_FailedFilesCount)
                         {
-                            strMessage6 = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                            if (strMessage6.Split(new char[] { '\\' }).Count() > 2)
+                            string strUncPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                            if (strUncPath.Split(new char[] { '\\' }).Count() > 2)
                             {
-                                FileServer = strMessage6.Split(new char[] { '\\' })[2];
+                                FileServer = strUncPath.Split(new char[] { '\\' })[2];
                             }
                             if ((gv.m_Extension == ".rdc"))
                             {

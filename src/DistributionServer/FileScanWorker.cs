@@ -38,7 +38,7 @@ namespace DistributionServer
                 FileInfo objFileInfo = new FileInfo(FilePath);
                 string strExtention = objFileInfo.Extension.ToLower();
                 ErrorDetail errorDetail = new ErrorDetail();
-                int[] numArray = new int[IRegexProfileCollection.Count() + IStringProfileCollection.Count() + ICaseStringProfileCollection.Count()];
+                int[] iMatchCount = new int[IRegexProfileCollection.Count() + IStringProfileCollection.Count() + ICaseStringProfileCollection.Count()];
                 string strContent = "";
                 if (strExtention == ".docx" || strExtention == ".docm")
                 {
@@ -88,17 +88,17 @@ namespace DistributionServer
                         strContent = ObjFilterReader.ReadToEnd();
                     }
                 }
-                gv.ReadData(strContent, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref numArray, ref errorDetail);
+                gv.ReadData(strContent, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                 if (!errorDetail.bIsSuccess)
                 {
                     throw new Exception(errorDetail.strErrorMessage);
                 }
                 List<string> tagList = new List<string>();
-                List<string> list1 = new List<string>();
+                List<string> patternTempList = new List<string>();
                 string tag = string.Empty;
                 lock (gv.Locker_Tags)
                 {
-                    return gv.PrepareTaggingString(ObjProfile.Templates, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, numArray, ref tagList, ref tag, ref list1);
+                    return gv.PrepareTaggingString(ObjProfile.Templates, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, iMatchCount, ref tagList, ref tag, ref patternTempList);
                 }
             }
         }
