@@ -31,7 +31,7 @@ namespace DistributionServer
         {
             public void ClassifyFile(FileInfo objFileInfo, ParallelLoopState state)
             {
-                var tag = default(string); var strFileLogicalPath = default(string); IEnumerable<FSAShareInfo> share0 = null; string sharePath = default(string); string localpath = default(string); int index = default(int); IEnumerable<FSAShareInfo> linuxfile = default(IEnumerable<FSAShareInfo>); IEnumerable<FSAShareInfo> share1 = default(IEnumerable<FSAShareInfo>); string sharePath1 = default(string); string localpath1 = default(string); int index1 = default(int); var strLinuxFileLogicalPath = ""; var strData = default(string); var strData1 = default(string); var strData2 = default(string); var strData3 = default(string); var strData4 = default(string); string str = default(string); string strFileContent = default(string); var stream = default(Stream); var str1 = default(string); var str2 = default(string); var str3 = default(string); var listStreams = default(List<Stream>); var fileStream = default(FileStream); string strImageText = default(string); var fileStream1 = default(FileStream); var stream1 = default(Stream); var fileStream2 = default(FileStream); var list = default(List<Stream>); var fileStream3 = default(FileStream); var fileStream4 = default(FileStream); var fileStream5 = default(FileStream); var fileStream6 = default(FileStream); var fileStream7 = default(FileStream);
+                var tag = default(string); var strFileLogicalPath = default(string); IEnumerable<FSAShareInfo> share0 = null; string sharePath = default(string); string localpath = default(string); int index = default(int); IEnumerable<FSAShareInfo> linuxfile = default(IEnumerable<FSAShareInfo>); IEnumerable<FSAShareInfo> share1 = default(IEnumerable<FSAShareInfo>); string sharePath1 = default(string); string localpath1 = default(string); int index1 = default(int); var strLinuxFileLogicalPath = ""; var strData = default(string); var strData1 = default(string); var strData2 = default(string); var strData3 = default(string); var strData4 = default(string); string strPdfError = default(string); string strFileContent = default(string); var stream = default(Stream); var str1 = default(string); var strPdfImageText = default(string); var strLine = default(string); var listStreams = default(List<Stream>); var fileStream = default(FileStream); string strImageText = default(string); var fileStream1 = default(FileStream); var stream1 = default(Stream); var fileStream2 = default(FileStream); var list = default(List<Stream>); var fileStream3 = default(FileStream); var fileStream4 = default(FileStream); var fileStream5 = default(FileStream); var fileStream6 = default(FileStream); var fileStream7 = default(FileStream);
                 try
                 {
                     tag = string.Empty;
@@ -240,10 +240,10 @@ namespace DistributionServer
                                         StreamReader streamReader1 = new StreamReader(stream1);
                                         try
                                         {
-                                            str3 = "";
-                                            while ((str3 = streamReader1.ReadLine()) != null)
+                                            strLine = "";
+                                            while ((strLine = streamReader1.ReadLine()) != null)
                                             {
-                                                strData4 = strData4 + str3;
+                                                strData4 = strData4 + strLine;
                                                 if (strData4.Length <= 105730000)
                                                 {
                                                     continue;
@@ -276,11 +276,11 @@ namespace DistributionServer
                         {
                             if (objFileInfo.Extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase))
                             {
-                                str = "";
+                                strPdfError = "";
                                 str1 = "";
-                                str2 = "";
-                                gv.ObjScanPDF.GetTextFromPDF(File.ReadAllBytes(objFileInfo.FullName), ref str1, ref str, gv.m_bIsThreadRunning);
-                                if (!string.IsNullOrEmpty(str))
+                                strPdfImageText = "";
+                                gv.ObjScanPDF.GetTextFromPDF(File.ReadAllBytes(objFileInfo.FullName), ref str1, ref strPdfError, gv.m_bIsThreadRunning);
+                                if (!string.IsNullOrEmpty(strPdfError))
                                 {
                                     errorDetail.bIsSuccess = false;
                                     errorDetail.strErrorMessage = "File can not be processed";
@@ -300,7 +300,7 @@ namespace DistributionServer
                                             fileStream?.Dispose();
                                         }
                                         gv.WriteErrorLog(string.Concat("GetImageFromPDF : Total Image Count ", listStreams.Count().ToString()), "", gv.m_LogFolderpath, false, false);
-                                        str2 = gv.ProcessImageFiles(listStreams);
+                                        strPdfImageText = gv.ProcessImageFiles(listStreams);
                                         gv.WriteErrorLog(" PDF All Image file reading completed", "", gv.m_LogFolderpath, false, false);
                                         listStreams = null;
                                     }
@@ -309,7 +309,7 @@ namespace DistributionServer
                                         errorDetail.strErrorMessage = "One or more content failed, File is partially classified.";
                                     }
                                 }
-                                str1 = string.Concat(str1, Environment.NewLine, str2);
+                                str1 = string.Concat(str1, Environment.NewLine, strPdfImageText);
                                 gv.ReadData(str1, this.IRegexProfileCollection, this.IStringProfileCollection, this.ICaseStringProfileCollection, ref iMatchCount, ref errorDetail);
                             }
                             else

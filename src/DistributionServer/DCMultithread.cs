@@ -25,10 +25,10 @@ namespace DistributionServer
             var ppt = new MemoryStream();
             StringBuilder documentBuilder = new StringBuilder();
             string strocrContent = "";
-            string sOCRPath = objFileInfo.FullName;
+            string sFilePath = objFileInfo.FullName;
             try
             {
-                ZipArchive archive = ZipFile.OpenRead(sOCRPath);
+                ZipArchive archive = ZipFile.OpenRead(sFilePath);
                 IEnumerable<ZipArchiveEntry> Slide = archive.Entries.Where(x => x.FullName.Contains("ppt/slides") && x.FullName.EndsWith(".xml"));
                 
                 //Code to Extract Text from PPT (PPTx) files....................
@@ -101,7 +101,7 @@ namespace DistributionServer
                     FalsePositive objFalsepositive = new FalsePositive();
 
                     MatchCollection[] mc = IRegexProfileCollection.Select(reg => Regex.Matches(Content, reg.SearchFor)).ToArray();
-                    MatchCollection[] mcase = IStringProfileCollection.Select(reg => Regex.Matches(Content, reg.SearchFor, RegexOptions.IgnoreCase)).ToArray();
+                    MatchCollection[] mcString = IStringProfileCollection.Select(reg => Regex.Matches(Content, reg.SearchFor, RegexOptions.IgnoreCase)).ToArray();
                     MatchCollection[] mcMatchCase = ICaseStringProfileCollection.Select(reg => Regex.Matches(Content, reg.SearchFor)).ToArray();
                     bool bIsContinue = false;
                     bool bIsStringContinue = false;
@@ -212,12 +212,12 @@ namespace DistributionServer
 
                     // Code for Simple String
 
-                    for (int i = 0; i < mcase.Count(); i++)
+                    for (int i = 0; i < mcString.Count(); i++)
                     {
-                        int MatchCount = mcase[i].Count;
+                        int MatchCount = mcString[i].Count;
                         int iMatchCountperKeyword = 0;
                         int iMatchCountperKeywordAfterSupportive = 0;
-                        for (int j = 0; j < mcase[i].Count; j++) //for each pattern found
+                        for (int j = 0; j < mcString[i].Count; j++) //for each pattern found
                         {
                             bool bIsExitsSupportEvidence = false;
                             bool bIsExitsCS = false;
@@ -227,13 +227,13 @@ namespace DistributionServer
                                 break;
                             }
                             //code for Supportive Evidence
-                            if (mcase[i][j].Success == true && IStringProfileCollection[i].supportEvidence != null && IStringProfileCollection[i].supportEvidence.Enabled == 0)
+                            if (mcString[i][j].Success == true && IStringProfileCollection[i].supportEvidence != null && IStringProfileCollection[i].supportEvidence.Enabled == 0)
                             {
                                 IStringProfileCollection[i].Confidence = "Low";
 
                                 iResultCountString[i] = 1;
                                 bool bProx_Condition = objFalsepositive.ReadProximityData(Content,
-                                    IStringProfileCollection[i].supportEvidence.KeywordsMinusList.Keyword, IStringProfileCollection[i].supportEvidence.Proximity, mcase[i][j].Index, mcase[i][j].Length);
+                                    IStringProfileCollection[i].supportEvidence.KeywordsMinusList.Keyword, IStringProfileCollection[i].supportEvidence.Proximity, mcString[i][j].Index, mcString[i][j].Length);
                                 if (bProx_Condition == true)
                                 {
                                     iResultCountString[i] = 0;
@@ -252,7 +252,7 @@ namespace DistributionServer
                                     else
                                     {
                                         bool bKeyProx_Condition = objFalsepositive.ReadProximityData(Content,
-                                           IStringProfileCollection[i].supportEvidence.KeywordsPlusList.Keyword, IStringProfileCollection[i].supportEvidence.Proximity, mcase[i][j].Index, mcase[i][j].Length);
+                                           IStringProfileCollection[i].supportEvidence.KeywordsPlusList.Keyword, IStringProfileCollection[i].supportEvidence.Proximity, mcString[i][j].Index, mcString[i][j].Length);
 
                                         if (bKeyProx_Condition == true)
                                         {
@@ -262,7 +262,7 @@ namespace DistributionServer
                                         else
                                         {
                                             bool bisRegexProx = objFalsepositive.SupportiveRegex(Content,
-                                            IStringProfileCollection[i].supportEvidence.KeywordsPlusList.Regex, IStringProfileCollection[i].supportEvidence.Proximity, mcase[i][j].Index, mcase[i][j].Length);
+                                            IStringProfileCollection[i].supportEvidence.KeywordsPlusList.Regex, IStringProfileCollection[i].supportEvidence.Proximity, mcString[i][j].Index, mcString[i][j].Length);
                                             if (bisRegexProx == true)
                                             {
                                                 iMatchCountperKeyword++;

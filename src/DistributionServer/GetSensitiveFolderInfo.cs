@@ -613,8 +613,8 @@ namespace DistributionServer
                                     }
                                     #endregion new profile matches exact profile code
 
-                                    var filterSelectedPathLBytes = objFileInfo.LastWriteTime.ToString("s");
-                                    string LastModifiedDateTimeSizeInString = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + filterSelectedPathLBytes + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
+                                    var LmdtFormat = objFileInfo.LastWriteTime.ToString("s");
+                                    string LastModifiedDateTimeSizeInString = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + LmdtFormat + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
 
                                     bool bCheckSum = m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", strTags);
                                     m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "pi", iProfileID.ToString());
