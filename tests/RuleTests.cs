@@ -10,7 +10,7 @@ using Xunit;
 namespace SysazoDDC.Tests
 {
     /// <summary>
-    /// The rules and helpers that the classification jobs rest on.
+    /// The rules and helpers that classification rests on.
     /// </summary>
     public class RuleTests
     {

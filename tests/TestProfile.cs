@@ -158,7 +158,7 @@ namespace SysazoDDC.Tests
         }
 
         /// <summary>
-        /// A private member of the classifier, for what the jobs keep only there.
+        /// A private member of the classifier, for what the classifier keeps only there.
         /// </summary>
         public static T Field<T>(object Owner, string Name)
         {
