@@ -49,7 +49,7 @@ namespace DistributionServer
                     }
                     if (!gv.m_bIsThreadRunning)
                     {
-                        gv.iLoopCount = gv.iLoopCount + 1;
+                        Interlocked.Increment(ref gv.iLoopCount);
                         gv.ErrorString = "Last scan stopped before completion ";
                         gv.WriteErrorLog("Stop Working ! ", "", gv.m_LogFolderpath, false, false);
                         state.Break();
@@ -243,7 +243,7 @@ namespace DistributionServer
                                             strLine = "";
                                             while ((strLine = streamReader1.ReadLine()) != null)
                                             {
-                                                strData4 = strData4 + strLine;
+                                                strData4 = strData4 + strLine + Environment.NewLine;
                                                 if (strData4.Length <= 105730000)
                                                 {
                                                     continue;
@@ -699,7 +699,7 @@ namespace DistributionServer
                                     string str11 = "{0}_{1}_{2}_{3}_{4}_{5}_{6}";
                                     object[] objArray = new object[] { now.ToString("yyyy"), now.ToString("MM"), now.ToString("dd"), now.ToString("HH"), now.ToString("mm"), now.ToString("ss"), now.ToString("tt") };
                                     string strLastWriteDate = string.Format(str11, objArray);
-                                    DateTime lastAccessTime1 = lastAccessTime;
+                                    DateTime lastAccessTime1 = lastAccessTime.ToUniversalTime();
                                     DateTime lastWriteTimeUtc = File.GetLastWriteTimeUtc(objFileInfo.FullName);
                                     if (DateTime.Compare(lastAccessTime1, lastWriteTimeUtc) < 0)
                                     {

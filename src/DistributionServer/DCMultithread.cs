@@ -26,9 +26,10 @@ namespace DistributionServer
             StringBuilder documentBuilder = new StringBuilder();
             string strocrContent = "";
             string sFilePath = objFileInfo.FullName;
+            ZipArchive archive = null;
             try
             {
-                ZipArchive archive = ZipFile.OpenRead(sFilePath);
+                archive = ZipFile.OpenRead(sFilePath);
                 IEnumerable<ZipArchiveEntry> Slide = archive.Entries.Where(x => x.FullName.Contains("ppt/slides") && x.FullName.EndsWith(".xml"));
                 
                 //Code to Extract Text from PPT (PPTx) files....................
@@ -77,6 +78,10 @@ namespace DistributionServer
             {
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
+                if (archive != null)
+                {
+                    archive.Dispose();
+                }
             }
             return FinalContent;
         }
@@ -214,9 +219,11 @@ namespace DistributionServer
 
                     for (int i = 0; i < mcString.Count(); i++)
                     {
+                        bIsStringContinue = false;
                         int MatchCount = mcString[i].Count;
                         int iMatchCountperKeyword = 0;
                         int iMatchCountperKeywordAfterSupportive = 0;
+                        int iMatchCountCheckSum = 0;
                         for (int j = 0; j < mcString[i].Count; j++) //for each pattern found
                         {
                             bool bIsExitsSupportEvidence = false;
@@ -274,6 +281,13 @@ namespace DistributionServer
                                 }
                             }
 
+                            //code for Checksum Validation
+                            if (!string.IsNullOrEmpty(IStringProfileCollection[i].Checksum))
+                            {
+                                bIsExitsCS = objFalsepositive.ValidateCheckSum(IStringProfileCollection[i], objalgo, mcString[i][j].Value);
+                                iMatchCountCheckSum += bIsExitsCS ? 1 : 0;
+                            }
+
                             //code for Manipulate ConfidenceLevel
                             if (bIsExitsSupportEvidence)
                             {
@@ -292,13 +306,13 @@ namespace DistributionServer
                             iResultCountString[i] = iMatchCountperKeywordAfterSupportive;
                         }
 
-                        if (IStringProfileCollection[i].supportEvidence != null && IStringProfileCollection[i].supportEvidence.Enabled == 0)
+                        else if (IStringProfileCollection[i].supportEvidence != null && IStringProfileCollection[i].supportEvidence.Enabled == 0)
                         {  // consider only support evidence
                             iResultCountString[i] = iMatchCountperKeyword;
                         }
-                        if (!string.IsNullOrEmpty(IStringProfileCollection[i].Checksum))
+                        else if (!string.IsNullOrEmpty(IStringProfileCollection[i].Checksum))
                         {  // consider only CheckSum
-                            iResultCountString[i] = iMatchCountperKeyword;
+                            iResultCountString[i] = iMatchCountCheckSum;
                         }
                     }
 
@@ -306,9 +320,11 @@ namespace DistributionServer
 
                     for (int i = 0; i < mcMatchCase.Count(); i++)
                     {
+                        bIsCaseStringContinue = false;
                         int MatchCount = mcMatchCase[i].Count;
                         int iMatchCountperKeyword = 0;
                         int iMatchCountperKeywordAfterSupportive = 0;
+                        int iMatchCountCheckSum = 0;
                         for (int j = 0; j < mcMatchCase[i].Count; j++) //for each pattern found
                         {
                             bool bIsExitsSupportEvidence = false;
@@ -366,6 +382,13 @@ namespace DistributionServer
                                 }
                             }
 
+                            //code for Checksum Validation
+                            if (!string.IsNullOrEmpty(ICaseStringProfileCollection[i].Checksum))
+                            {
+                                bIsExitsCS = objFalsepositive.ValidateCheckSum(ICaseStringProfileCollection[i], objalgo, mcMatchCase[i][j].Value);
+                                iMatchCountCheckSum += bIsExitsCS ? 1 : 0;
+                            }
+
                             //code for Manipulate ConfidenceLevel
                             if (bIsExitsSupportEvidence)
                             {
@@ -384,13 +407,13 @@ namespace DistributionServer
                             iResultCountCaseString[i] = iMatchCountperKeywordAfterSupportive;
                         }
 
-                        if (ICaseStringProfileCollection[i].supportEvidence != null && ICaseStringProfileCollection[i].supportEvidence.Enabled == 0)
+                        else if (ICaseStringProfileCollection[i].supportEvidence != null && ICaseStringProfileCollection[i].supportEvidence.Enabled == 0)
                         {  // consider only support evidence
                             iResultCountCaseString[i] = iMatchCountperKeyword;
                         }
-                        if (!string.IsNullOrEmpty(ICaseStringProfileCollection[i].Checksum))
+                        else if (!string.IsNullOrEmpty(ICaseStringProfileCollection[i].Checksum))
                         {  // consider only CheckSum
-                            iResultCountCaseString[i] = iMatchCountperKeyword;
+                            iResultCountCaseString[i] = iMatchCountCheckSum;
                         }
                     }
 
@@ -433,7 +456,10 @@ namespace DistributionServer
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                throw;
+            }
             return IsMatch;
         }
 
@@ -618,6 +644,7 @@ namespace DistributionServer
             }
             catch (Exception ex)
             {
+                throw;
             }
             return ms.ToArray();
         }
@@ -646,7 +673,7 @@ namespace DistributionServer
                         {
                             if (strchunck.Length < 105730000)
                             {
-                                strchunck = strchunck + strContent[i];
+                                strchunck = strchunck + strContent[i] + Environment.NewLine;
                             }
                             else
                             {
@@ -655,7 +682,7 @@ namespace DistributionServer
                                 {
                                     bIsSuccess = true;
                                 }
-                                strchunck = strContent[i];
+                                strchunck = strContent[i] + Environment.NewLine;
                             }
                         }
 

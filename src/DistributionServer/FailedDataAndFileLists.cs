@@ -27,7 +27,7 @@ namespace DistributionServer
     {
         private bool CreateColumnInFailedDataTable()
         {
-            bool IsSucess = true;
+            bool IsSucess = false;
 
             try
             {

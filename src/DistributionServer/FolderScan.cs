@@ -163,6 +163,7 @@ namespace DistributionServer
             {
                 lock (Locker_FailedDataTable)
                 {
+                    m_FailedDataTable.Merge(m_TempFailedDataTable);
                     m_TempFailedDataTable = m_FailedDataTable.Copy();
                     m_FailedDataTable.Clear();
                     if (m_TempFailedDataTable.Rows.Count > 0 && !BulkErrorInfoInsertInMainDB(m_TempFailedDataTable) && InsertRowInSQLite(m_TempFailedDataTable))

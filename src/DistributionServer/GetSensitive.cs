@@ -292,16 +292,23 @@ namespace DistributionServer
 
                 Parallel.ForEach(ObjColl, new ParallelOptions { MaxDegreeOfParallelism = 5 }, (objFileStream, state) =>
                 {
-                    using (var objStream = new Bitmap(objFileStream))
+                    try
                     {
-                        Stream objMemStream = new MemoryStream();
-
-                        objStream.Save(objMemStream, ImageFormat.Bmp);
-
-                        lock (ObjImgStreamColl)
+                        using (var objStream = new Bitmap(objFileStream))
                         {
-                            ObjImgStreamColl.Add(objMemStream);
+                            Stream objMemStream = new MemoryStream();
+
+                            objStream.Save(objMemStream, ImageFormat.Bmp);
+
+                            lock (ObjImgStreamColl)
+                            {
+                                ObjImgStreamColl.Add(objMemStream);
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteErrorLog("ReadImageFiles : " + objFileStream + " " + ex.Message, "", m_LogFolderpath);
                     }
                 });
 
@@ -328,8 +335,7 @@ namespace DistributionServer
         {
             try
             {
-                uncPath = uncPath.Replace("\\\\", "");
-                string[] Explodedpath = uncPath.Split(new char[] { '\\' }, System.StringSplitOptions.RemoveEmptyEntries);
+                string[] Explodedpath = uncPath.Replace("\\\\", "").Split(new char[] { '\\' }, System.StringSplitOptions.RemoveEmptyEntries);
                 if (Explodedpath.Length < 4)
                     return uncPath;
 
@@ -451,6 +457,7 @@ namespace DistributionServer
                     {
                         if (m_FailedDataTable.Rows.Count > 0)
                         {
+                            m_FailedDataTable.Merge(m_TempFailedDataTable);
                             m_TempFailedDataTable = m_FailedDataTable.Copy();
 
                             m_FailedDataTable.Clear();
@@ -540,6 +547,7 @@ namespace DistributionServer
                     {
                         if (m_FailedDataTable.Rows.Count > 0)
                         {
+                            m_FailedDataTable.Merge(m_TempFailedDataTable);
                             m_TempFailedDataTable = m_FailedDataTable.Copy();
 
                             m_FailedDataTable.Clear();

@@ -39,7 +39,7 @@ namespace DistributionServer
                         string strLogFileName = GetResultFilePath(0, "", ObjProfile.ProfileName);
                         if (m_Extension == ".txt")
                         {
-                            m_LogFolderpath = AppDomain.CurrentDomain.BaseDirectory + @"\WorkingFolder\Temp_" + ObjProfile.ProfileName.Replace(" ", "_") + "_" + DateTime.Now.ToString("ddmmyyyy_mmss") + "/";
+                            m_LogFolderpath = AppDomain.CurrentDomain.BaseDirectory + @"\WorkingFolder\Temp_" + ObjProfile.ProfileName.Replace(" ", "_") + "_" + DateTime.Now.ToString("ddMMyyyy_mmss") + "/";
                         }
 
                         int iFileCount = m_IParser.GetFileCount(strFolderPath) > Convert.ToInt32(m_MaxFileScanCount) ? m_IParser.GetFileCount(strFolderPath) : Convert.ToInt32(m_MaxFileScanCount);
@@ -55,14 +55,14 @@ namespace DistributionServer
                             int iLocalFileCount = 0;
 
                             Assembly objExecutor = Assembly.GetExecutingAssembly();
-                            string FileServer = strFileServer;
                             Parallel.ForEach(objDirectoryFileList, options, objFileInfo =>
                             {
+                                string FileServer = strFileServer;
                                 try
                                 {
                                     if (m_bIsThreadRunning == false)
                                     {
-                                        iLoopCount++;
+                                        System.Threading.Interlocked.Increment(ref iLoopCount);
                                         ErrorString = "Last scan stopped before completion ";
                                         WriteErrorLog("Stop Working ! ", "", m_LogFolderpath, false);
                                         return;
@@ -590,10 +590,10 @@ namespace DistributionServer
                                             var logicalPathPrefix1 = file1.First().ClusterLogicalPath;
 
 
-                                            var index = FileLogicalPath.IndexOf(existingPathPrefix, StringComparison.OrdinalIgnoreCase);
+                                            var index = FileLogicalPath.IndexOf(existingPathPrefix1, StringComparison.OrdinalIgnoreCase);
 
                                             if (FileLogicalPath.ToLower() != @"\\".ToLower())
-                                                FileLogicalPath = FileLogicalPath.Remove(index, existingPathPrefix.Length);
+                                                FileLogicalPath = FileLogicalPath.Remove(index, existingPathPrefix1.Length);
                                             re:
                                             if (FileLogicalPath.ToLower().StartsWith(@"\\\"))
                                                 FileLogicalPath = FileLogicalPath.Replace(@"\\\", @"\\");
@@ -606,7 +606,7 @@ namespace DistributionServer
                                             }
                                             else if (FileLogicalPath.ToLower() == @"\".ToLower())
                                             {
-                                                FileLogicalPath = logicalPathPrefix + FileLogicalPath;
+                                                FileLogicalPath = logicalPathPrefix1 + FileLogicalPath;
                                                 goto re;
                                             }
                                         }
@@ -637,11 +637,13 @@ namespace DistributionServer
                                             DataTable m_tempdt = new DataTable("AuditData");
                                             m_tempdt = m_AuditLogList.CopyToDataTable();
 
-                                            SqlBulkCopy sqlbulk = new SqlBulkCopy(m_ConfigDBCon);
-                                            //Perform the bulkcopy
-                                            sqlbulk.DestinationTableName = "tbl_DDC_AuditLogs";
+                                            using (SqlBulkCopy sqlbulk = new SqlBulkCopy(m_ConfigDBCon))
+                                            {
+                                                //Perform the bulkcopy
+                                                sqlbulk.DestinationTableName = "tbl_DDC_AuditLogs";
 
-                                            sqlbulk.WriteToServer(m_tempdt);
+                                                sqlbulk.WriteToServer(m_tempdt);
+                                            }
 
                                             m_AuditLogList.Clear();
                                         }
@@ -672,11 +674,13 @@ namespace DistributionServer
                             DataTable m_tempdt = new DataTable("AuditData");
                             m_tempdt = m_AuditLogList.CopyToDataTable();
 
-                            SqlBulkCopy sqlbulk = new SqlBulkCopy(m_ConfigDBCon);
-                            //Perform the bulkcopy
-                            sqlbulk.DestinationTableName = "tbl_DDC_AuditLogs";
+                            using (SqlBulkCopy sqlbulk = new SqlBulkCopy(m_ConfigDBCon))
+                            {
+                                //Perform the bulkcopy
+                                sqlbulk.DestinationTableName = "tbl_DDC_AuditLogs";
 
-                            sqlbulk.WriteToServer(m_tempdt);
+                                sqlbulk.WriteToServer(m_tempdt);
+                            }
 
                             m_AuditLogList.Clear();
                         }

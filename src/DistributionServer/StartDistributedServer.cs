@@ -158,8 +158,9 @@ namespace DistributionServer
                         InsertDataSQLiteToMainDB(0, 1000);
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    WriteErrorLog("Database Initialisation : " + ex.Message, "", m_LogFolderpath);
                 }
                 ObjSQLiteHelper.BeginTransaction();
 
@@ -219,6 +220,7 @@ namespace DistributionServer
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
+                    ObjProfile.FileMask.Masks.FileTypes = ObjProfile.FileMask.Masks.FileTypes.Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList<string>();
                     ExcludeWildCardFileTypes = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
                     for (int i = 0; i < ObjProfile.FileMask.Masks.FileTypes.Count(); i++)
                     {
@@ -477,6 +479,7 @@ namespace DistributionServer
                 {
                     tSQLiteToMainDB.Abort();
                 }
+                m_FailedDataTable.Merge(m_TempFailedDataTable);
                 m_TempFailedDataTable = m_FailedDataTable.Copy();
                 m_FailedDataTable.Clear();
 
