@@ -279,7 +279,7 @@ namespace DistributionServer
                                 strPdfError = "";
                                 str1 = "";
                                 strPdfImageText = "";
-                                gv.ObjScanPDF.GetTextFromPDF(File.ReadAllBytes(objFileInfo.FullName), ref str1, ref strPdfError, gv.m_bIsThreadRunning);
+                                gv.ObjScanPDF.GetTextFromPDF(File.ReadAllBytes(objFileInfo.FullName), ref str1, ref strPdfError, ref gv.m_bIsThreadRunning);
                                 if (!string.IsNullOrEmpty(strPdfError))
                                 {
                                     errorDetail.bIsSuccess = false;

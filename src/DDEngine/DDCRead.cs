@@ -14,7 +14,7 @@ namespace DDEngine
         /// <summary>
         /// The text of every page into Text, the error into Error when the PDF can't be read; stops when bIsThreadRunning is false.
         /// </summary>
-        public bool GetTextFromPDF(byte[] PdfData, ref string Text, ref string Error, bool bIsThreadRunning)
+        public bool GetTextFromPDF(byte[] PdfData, ref string Text, ref string Error, ref bool bIsThreadRunning)
         {
             bool bIsSuccess = false;
             try

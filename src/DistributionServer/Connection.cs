@@ -266,11 +266,13 @@ namespace DistributionServer
                     strServerName = str_SystemPath;
                 }
 
-                System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
-                System.Net.NetworkInformation.PingReply reply = ping.Send(strServerName, 5000);
-                if ((reply.Status == System.Net.NetworkInformation.IPStatus.Success))
+                using (System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping())
                 {
-                    bStatus = true;
+                    System.Net.NetworkInformation.PingReply reply = ping.Send(strServerName, 5000);
+                    if ((reply.Status == System.Net.NetworkInformation.IPStatus.Success))
+                    {
+                        bStatus = true;
+                    }
                 }
             }
             catch (Exception ex)

@@ -51,12 +51,13 @@ namespace DistributionServer
                 Part = Part.Trim();
                 Part = " " + Part + " ";
 
-                bIsProxyMatch = Keywords.Any(s => Regex.IsMatch(Part, "(\\s|^)" + s + "(\\s|$)", RegexOptions.IgnoreCase));
+                bIsProxyMatch = Keywords.Any(s => Regex.IsMatch(Part, "(\\s|^)" + Regex.Escape(s) + "(\\s|$)", RegexOptions.IgnoreCase));
 
 
             }
             catch (Exception ex)
             {
+                throw;
             }
             return bIsProxyMatch;
         }
@@ -171,6 +172,7 @@ namespace DistributionServer
             }
             catch (Exception ex)
             {
+                throw;
             }
             return bIsProxyMatch;
         }
@@ -194,7 +196,7 @@ namespace DistributionServer
                 }
                 else
                 {
-                    int iStartIndex = (iIndex + 1) - iProximity;
+                    int iStartIndex = iIndex - iProximity;
                     Part = AllContent.Substring(iStartIndex, iProximity);
                 }
 

@@ -63,7 +63,7 @@ namespace DistributionServer
                 else if (strExtention == ".pdf")
                 {
                     string strError = "";
-                    gv.ObjScanPDF.GetTextFromPDF(File.ReadAllBytes(FilePath), ref strContent, ref strError, gv.m_bIsThreadRunning);
+                    gv.ObjScanPDF.GetTextFromPDF(File.ReadAllBytes(FilePath), ref strContent, ref strError, ref gv.m_bIsThreadRunning);
                     if (!string.IsNullOrEmpty(strError))
                     {
                         errorDetail.bIsSuccess = false;

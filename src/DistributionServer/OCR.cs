@@ -138,8 +138,9 @@ namespace DistributionServer
                 ObjStartInfo.StandardOutputEncoding = Encoding.UTF8;
                 using (Process ObjProcess = Process.Start(ObjStartInfo))
                 {
+                    System.Threading.Tasks.Task<string> ObjErrorReader = ObjProcess.StandardError.ReadToEndAsync();
                     strText = ObjProcess.StandardOutput.ReadToEnd();
-                    string strError = ObjProcess.StandardError.ReadToEnd();
+                    string strError = ObjErrorReader.Result;
                     ObjProcess.WaitForExit();
                     if (ObjProcess.ExitCode != 0)
                     {
